@@ -86,7 +86,7 @@ public sealed class physicschuteChute : PartModule
     bool haveWorldAnchor;
     int contactRejectRun;
     float contactRejectLog;
-    ClothMode mode = ClothMode.Stowed;
+    ClothMode mode = ClothMode.Remove;
     IChutePhysics cloth;
     CanopyView view;
     Contacts contacts;
@@ -689,7 +689,7 @@ public sealed class physicschuteChute : PartModule
         }
         // Stowing tears the canopy down and resets every persisted value to unknown, so the next
         // deployment starts fresh.
-        if (mode == ClothMode.Stowed) {
+        if (mode == ClothMode.Remove) {
             if (cloth != null) End(true);
             if (housing!=null) housing.SetOpen(state==ModuleParachute.deploymentStates.CUT);
             extension = inflation = ejectionAge = -1f;

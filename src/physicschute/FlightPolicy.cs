@@ -68,12 +68,12 @@ namespace physicschute {
         public bool MainCommitted { get; private set; }
         public void Restore(bool committed) { MainCommitted = committed; simulated = committed; activeGrace = 0f; }
         /// <summary>
-        /// Cut or Packed forgets all state. Otherwise contact keeps simulated cloth on the ground,
+        /// Cut or Stowed forgets all state. Otherwise contact keeps simulated cloth on the ground,
         /// and in Active the cloth survives only 0.46 s of grace counted since the last Full or
         /// Semi tick.
         /// </summary>
         public FlightDecision Tick(FlightStage stage, bool suspended, bool surface, float dt) {
-            if (stage == FlightStage.Cut || stage == FlightStage.Packed) {
+            if (stage == FlightStage.Cut || stage == FlightStage.Stowed) {
                 Restore(false);
                 return new FlightDecision(stage == FlightStage.Cut && surface ? ClothMode.Ground : ClothMode.Remove);
             }
@@ -82,13 +82,13 @@ namespace physicschute {
             }
             if (stage == FlightStage.Full) { MainCommitted = true; simulated = true; activeGrace = 0f; }
             if (stage == FlightStage.Semi) { simulated = true; activeGrace = 0f; }
-            if (suspended) return new FlightDecision(simulated ? ClothMode.Flight : ClothMode.Freeze);
+            if (suspended) return new FlightDecision(simulated ? ClothMode.Hold : ClothMode.Remove);
             if (stage == FlightStage.Active) {
                 activeGrace += Math.Max(0f, Math.Min(0.08f, dt));
                 if (!simulated || activeGrace > 0.46f) { Restore(false); return new FlightDecision(ClothMode.Remove); }
-                return new FlightDecision(MainCommitted ? ClothMode.AeroCore : ClothMode.AeroFabricOneWay);
+                return new FlightDecision(MainCommitted ? ClothMode.Full : ClothMode.Reefed);
             }
-            return new FlightDecision(MainCommitted ? ClothMode.AeroCore : ClothMode.AeroFabricOneWay);
+            return new FlightDecision(MainCommitted ? ClothMode.Full : ClothMode.Reefed);
         }
         /// <summary>
         /// Takes the square root of the stock ratio when it lies in (0, 1], else 0.32, clamped to
