@@ -80,7 +80,7 @@ namespace UnityEngine
             {
                 Vector3 c, half;
                 Quaternion r = transform.rotation;
-                if (Pose(transform.position, r, out c, out half)) return new Bounds(c, half * 2f * 1f);
+                if (Pose(transform.position, r, out c, out half)) return new Bounds(c, half * 2f);
                 var b = new Bounds(c, Vector3.zero);
                 for (int i = 0; i < 8; i++)
                     b.Encapsulate(c + r * new Vector3((i & 1) == 0 ? -half.x : half.x, (i & 2) == 0 ? -half.y : half.y, (i & 4) == 0 ? -half.z : half.z));
