@@ -26,6 +26,7 @@ namespace UnityEngine
 
         /// <summary>Local shape: a sphere of radius half.x, or a box of half extents half.</summary>
         internal abstract bool Local(out Vector3 half);
+        internal virtual Vector3 LocalCenter { get { return center; } }
 
         internal bool Live { get { return this && enabled && gameObject && gameObject.activeInHierarchy; } }
         public Rigidbody attachedRigidbody { get { return GetComponentInParent<Rigidbody>(); } }
@@ -36,7 +37,7 @@ namespace UnityEngine
             Vector3 s = transform.lossyScale, h;
             bool sphere = Local(out h);
             s = new Vector3(Math.Abs(s.x), Math.Abs(s.y), Math.Abs(s.z));
-            c = position + rotation * Vector3.Scale(transform.lossyScale, center);
+            c = position + rotation * Vector3.Scale(transform.lossyScale, LocalCenter);
             half = sphere ? h * Math.Max(s.x, Math.Max(s.y, s.z)) : Vector3.Scale(h, s);
             return sphere;
         }
@@ -175,11 +176,10 @@ namespace UnityEngine
         public Mesh sharedMesh;
         internal override bool Local(out Vector3 half)
         {
-            Bounds b = sharedMesh ? sharedMesh.bounds : new Bounds();
-            half = b.extents;
-            center = b.center;
+            half = sharedMesh ? sharedMesh.bounds.extents : Vector3.zero;
             return false;
         }
+        internal override Vector3 LocalCenter { get { return sharedMesh ? sharedMesh.bounds.center : Vector3.zero; } }
     }
 
     public class TerrainCollider : Collider
