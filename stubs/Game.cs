@@ -64,26 +64,40 @@ public class CelestialBody : MonoBehaviour
 {
     public string bodyName;
     public bool ocean;
-    /// <summary>Centre in world space, radius and gravitational parameter of a spherical body.</summary>
+    /// <summary>
+    /// Centre in world space, radius and gravitational parameter of a spherical body; latitude and
+    /// longitude are taken in the body's own frame (its transform's rotation, polar axis up).
+    /// </summary>
     public Vector3d position;
     public double Radius = 600000, gravParameter = 3.5316e12;
+
+    static Vector3d Rotate(Quaternion q, Vector3d v)
+    {
+        // v + 2w(u x v) + 2u x (u x v), in doubles so a point 600 km out keeps its millimetres.
+        double x = q.x, y = q.y, z = q.z, w = q.w;
+        double cx = y * v.z - z * v.y, cy = z * v.x - x * v.z, cz = x * v.y - y * v.x;
+        return new Vector3d(v.x + 2 * (w * cx + y * cz - z * cy), v.y + 2 * (w * cy + z * cx - x * cz),
+            v.z + 2 * (w * cz + x * cy - y * cx));
+    }
+    Vector3d Local(Vector3d world) { return Rotate(Quaternion.Inverse(transform.rotation), Vector3d.Sub(world, position)); }
 
     public double GetAltitude(Vector3d world) { return Vector3d.Sub(world, position).magnitude - Radius; }
     public double GetLatitude(Vector3d world, bool normalize)
     {
-        Vector3d d = Vector3d.Sub(world, position);
+        Vector3d d = Local(world);
         return Math.Asin(Math.Max(-1, Math.Min(1, d.y / d.magnitude))) * 180 / Math.PI;
     }
     public double GetLongitude(Vector3d world, bool normalize)
     {
-        Vector3d d = Vector3d.Sub(world, position);
+        Vector3d d = Local(world);
         double lon = Math.Atan2(d.z, d.x) * 180 / Math.PI;
         return normalize ? (lon + 360) % 360 : lon;
     }
     public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt)
     {
         double a = lat * Math.PI / 180, o = lon * Math.PI / 180, r = Radius + alt;
-        return Vector3d.Add(position, Vector3d.Mul(new Vector3d(Math.Cos(a) * Math.Cos(o), Math.Sin(a), Math.Cos(a) * Math.Sin(o)), r));
+        var local = new Vector3d(Math.Cos(a) * Math.Cos(o), Math.Sin(a), Math.Cos(a) * Math.Sin(o));
+        return Vector3d.Add(position, Rotate(transform.rotation, Vector3d.Mul(local, r)));
     }
     internal Vector3d Gravity(Vector3d world)
     {
@@ -193,7 +207,8 @@ public class Part : MonoBehaviour
     public Vessel vessel;
     public readonly PartModuleList Modules = new PartModuleList();
     public readonly DragCubeList DragCubes = new DragCubeList();
-    public Rigidbody Rigidbody { get { return GetComponent<Rigidbody>(); } }
+    /// <summary>A part without a body of its own rides the body of the part it is fixed to.</summary>
+    public Rigidbody Rigidbody { get { return GetComponentInParent<Rigidbody>(); } }
 
     /// <summary>Adds a module to the part, as the game does from the part config.</summary>
     public T AddModule<T>() where T : PartModule, new()
@@ -232,10 +247,19 @@ public class Vessel : MonoBehaviour
     public float heightFromTerrain = -1f;
     public bool Splashed { get { return situation == Situations.SPLASHED; } }
     public bool LandedOrSplashed { get { return situation == Situations.LANDED || Splashed; } }
+    IEnumerable<Rigidbody> Bodies()
+    {
+        var seen = new HashSet<Rigidbody>();
+        foreach (Part p in parts)
+        {
+            Rigidbody b = p ? p.Rigidbody : null;
+            if (b && seen.Add(b)) yield return b;
+        }
+    }
     public float GetTotalMass()
     {
         float m = 0;
-        foreach (Part p in parts) if (p && p.Rigidbody) m += p.Rigidbody.mass;
+        foreach (Rigidbody b in Bodies()) m += b.mass;
         return m;
     }
     public Vector3d CoM
@@ -243,8 +267,7 @@ public class Vessel : MonoBehaviour
         get
         {
             Vector3 sum = Vector3.zero; float m = 0;
-            foreach (Part p in parts)
-                if (p && p.Rigidbody) { sum += p.Rigidbody.transform.position * p.Rigidbody.mass; m += p.Rigidbody.mass; }
+            foreach (Rigidbody b in Bodies()) { sum += b.transform.position * b.mass; m += b.mass; }
             return m > 0 ? sum / m : (rootPart ? rootPart.transform.position : Vector3.zero);
         }
     }
@@ -253,7 +276,7 @@ public class Vessel : MonoBehaviour
         get
         {
             Vector3 sum = Vector3.zero; float m = GetTotalMass();
-            foreach (Part p in parts) if (p && p.Rigidbody) sum += p.Rigidbody.velocity * p.Rigidbody.mass;
+            foreach (Rigidbody b in Bodies()) sum += b.velocity * b.mass;
             return m > 0 ? sum / m : Vector3.zero;
         }
     }
@@ -269,14 +292,45 @@ public class Vessel : MonoBehaviour
     }
 }
 
+/// <summary>
+/// The stock parachute: armed by Deploy, it opens to semi-deployed once the air is dense enough,
+/// fully below deployAltitude above the ground, and cuts itself when landed slower than
+/// autoCutSpeed (0 turns that off). Each state change sets its drag cubes and shows or hides the
+/// canopy model.
+/// </summary>
 public class ModuleParachute : PartModule
 {
     public enum deploymentStates { STOWED, ACTIVE, SEMIDEPLOYED, DEPLOYED, CUT }
     public deploymentStates deploymentState = deploymentStates.STOWED;
     public float areaDeployed = 3f, areaSemi = 0.5f, autoCutSpeed = 0.5f, deployAltitude = 1000f, spreadAngle;
+    /// <summary>Here compared with the air density (kg/m³) the host sets on the vessel.</summary>
+    public float minAirPressureToOpen = 0.04f;
     public string canopyName = "canopy", capName = "cap";
     public int symmetryCount;
-    public void CutParachute() { deploymentState = deploymentStates.CUT; }
+    public void Deploy() { if (deploymentState == deploymentStates.STOWED) Set(deploymentStates.ACTIVE); }
+    public void CutParachute() { Set(deploymentStates.CUT); }
+    void Set(deploymentStates state)
+    {
+        deploymentState = state;
+        bool semi = state == deploymentStates.SEMIDEPLOYED, full = state == deploymentStates.DEPLOYED;
+        part.DragCubes.SetCubeWeight("PACKED", semi || full ? 0 : 1);
+        part.DragCubes.SetCubeWeight("SEMIDEPLOYED", semi ? 1 : 0);
+        part.DragCubes.SetCubeWeight("DEPLOYED", full ? 1 : 0);
+        Transform canopy = part.FindModelTransform(canopyName);
+        if (canopy) foreach (Renderer r in canopy.GetComponentsInChildren<Renderer>(true)) r.enabled = semi || full;
+    }
+    void FixedUpdate()
+    {
+        Vessel v = vessel;
+        if (!v) return;
+        if (deploymentState == deploymentStates.ACTIVE && v.atmDensity >= minAirPressureToOpen)
+            Set(deploymentStates.SEMIDEPLOYED);
+        if (deploymentState == deploymentStates.SEMIDEPLOYED && v.heightFromTerrain >= 0 && v.heightFromTerrain <= deployAltitude)
+            Set(deploymentStates.DEPLOYED);
+        if ((deploymentState == deploymentStates.SEMIDEPLOYED || deploymentState == deploymentStates.DEPLOYED) &&
+            autoCutSpeed > 0 && v.LandedOrSplashed && ((Vector3)v.srf_velocity).magnitude < autoCutSpeed)
+            CutParachute();
+    }
 }
 
 public class GameDatabase

@@ -1,9 +1,11 @@
 // Stand-in for the engine's object model (UnityEngine), which can't be had here: game objects with
 // components, a transform hierarchy with local and world poses, meshes, materials, textures, a
-// rigidbody that takes forces, time and the debug log. Only the members the plug-in calls, plus
-// the few setters a host needs to lay out a scene.
+// rigidbody that takes forces, time, the debug log and the engine's update loop. Only the members
+// the plug-in calls, plus the few setters a host needs to lay out a scene and run it.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -23,9 +25,22 @@ namespace UnityEngine
         public HideFlags hideFlags;
         internal bool destroyed;
         public static implicit operator bool(Object o) { return o is object && !o.destroyed; }
+        /// <summary>Every live component of type T on an active game object.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Component
+        {
+            GameObject.live.RemoveAll(g => !g);
+            return GameObject.live.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).Where(c => c).ToArray();
+        }
         public static void Destroy(Object o)
         {
             if (!o) return;
+            // As the engine does, a destroyed script is disabled first, then told it is destroyed.
+            var script = o as MonoBehaviour;
+            if (script != null)
+            {
+                if (script.enabled && script.gameObject.activeInHierarchy) script.Call("OnDisable");
+                script.Call("OnDestroy");
+            }
             o.destroyed = true;
             var go = o as GameObject;
             if (go != null)
@@ -45,12 +60,15 @@ namespace UnityEngine
         public readonly Transform transform;
         public int layer;
         public bool activeSelf { get; private set; }
+        internal static readonly List<GameObject> live = new List<GameObject>();
         public GameObject(string name)
         {
             this.name = name;
             activeSelf = true;
             transform = AddComponent<Transform>();
+            live.Add(this);
         }
+
         public bool activeInHierarchy
         {
             get
@@ -113,7 +131,47 @@ namespace UnityEngine
         public bool enabled = true;
     }
 
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Behaviour
+    {
+        internal static readonly List<MonoBehaviour> all = new List<MonoBehaviour>();
+        public MonoBehaviour() { all.Add(this); }
+        /// <summary>Calls the engine message of that name (public or private) if the script has it.</summary>
+        internal void Call(string message)
+        {
+            MethodInfo m = GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public |
+                BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            if (m != null) m.Invoke(this, null);
+        }
+    }
+
+    /// <summary>
+    /// The engine's update loop: one fixed step calls FixedUpdate on every live script in execution
+    /// order, then runs the physics step; a frame calls Update and LateUpdate.
+    /// </summary>
+    public static class PlayerLoop
+    {
+        static void Send(string message)
+        {
+            MonoBehaviour.all.RemoveAll(b => !b);
+            var order = MonoBehaviour.all.Select(b => new { b, a = (DefaultExecutionOrder)Attribute.GetCustomAttribute(b.GetType(), typeof(DefaultExecutionOrder)) })
+                .OrderBy(x => x.a == null ? 0 : x.a.order).Select(x => x.b).ToArray();
+            foreach (MonoBehaviour b in order)
+                if (b && b.enabled && b.gameObject.activeInHierarchy) b.Call(message);
+        }
+        public static void FixedStep()
+        {
+            Send("FixedUpdate");
+            Physics.Simulate(Time.fixedDeltaTime);
+            Time.fixedTime += Time.fixedDeltaTime;
+        }
+        public static void Frame()
+        {
+            Time.time = Time.fixedTime;
+            Time.frameCount++;
+            Send("Update");
+            Send("LateUpdate");
+        }
+    }
 
     public class Transform : Component
     {

@@ -1,7 +1,8 @@
 // Stand-in for the engine's physics (UnityEngine), which can't be had here: colliders answer the
 // queries the plug-in makes. Spheres (and wheels) are exact spheres; boxes, capsules, meshes and
 // terrain are oriented boxes (a capsule by its bounding box, a mesh by its mesh bounds, terrain by
-// its size). Physics.Simulate is the host's physics step: it integrates the forces rigidbodies took.
+// its size). Physics.Simulate is the physics step: it integrates the forces rigidbodies took and
+// keeps their spheres out of static colliders.
 using System;
 using System.Collections.Generic;
 
@@ -232,7 +233,11 @@ namespace UnityEngine
             return Collider.Penetration(colliderA, positionA, rotationA, colliderB, positionB, rotationB, out direction, out distance);
         }
 
-        /// <summary>The host's physics step: moves every dynamic rigidbody by the force it took.</summary>
+        /// <summary>
+        /// The physics step: moves every dynamic rigidbody by the force it took, then pushes its
+        /// sphere colliders out of static colliders, stopping the motion into them and taking
+        /// friction (coefficient 0.8) from the motion along them.
+        /// </summary>
         public static void Simulate(float step)
         {
             foreach (Rigidbody body in Rigidbody.all.ToArray())
@@ -242,6 +247,20 @@ namespace UnityEngine
                 {
                     body.velocity += body.force * (step / body.mass);
                     body.transform.position += body.velocity * step;
+                    foreach (Collider own in body.GetComponentsInChildren<Collider>(false))
+                        foreach (Collider other in Live(~0, QueryTriggerInteraction.Ignore))
+                        {
+                            Vector3 n; float depth;
+                            if (!own.Live || own.isTrigger || own.attachedRigidbody != body || other.attachedRigidbody ||
+                                !ComputePenetration(own, own.transform.position, own.transform.rotation,
+                                other, other.transform.position, other.transform.rotation, out n, out depth)) continue;
+                            body.transform.position += n * depth;
+                            float into = Vector3.Dot(body.velocity, n);
+                            if (into >= 0) continue;
+                            Vector3 along = body.velocity - n * into;
+                            float slip = along.magnitude, stop = Math.Min(slip, -0.8f * into);
+                            body.velocity = slip > 1e-6f ? along * (1 - stop / slip) : Vector3.zero;
+                        }
                 }
                 body.force = Vector3.zero;
             }
