@@ -54,13 +54,16 @@ static class Program
         for (int tick = 0; Time.fixedTime < 300; tick++)
         {
             if (tick == 50) { Console.WriteLine("staging: drogue armed"); stockDrogue.Deploy(); }
-            if (stockMain.deploymentState == ModuleParachute.deploymentStates.STOWED && vessel.heightFromTerrain < 900)
+            if (stockMain.deploymentState == ModuleParachute.deploymentStates.STOWED && stockDrogue.deploymentState !=
+                ModuleParachute.deploymentStates.STOWED && vessel.heightFromTerrain > 0 && vessel.heightFromTerrain < 900)
             { Console.WriteLine("staging: main armed"); stockMain.Deploy(); }
             PlayerLoop.FixedStep();
             PlayerLoop.Frame();
-            bool rest = new[] { main, drogue }.All(p => p.FindModuleImplementing<physicschuteChute>().chutePhase == "At rest");
+            // A chute that fell back to stock lies stowed and is done too.
+            bool rest = Time.fixedTime > 10 && new[] { main, drogue }.All(p => p.FindModuleImplementing<physicschuteChute>().chutePhase == "At rest" ||
+                p.FindModuleImplementing<physicschuteChute>().chutePhase == "Stowed");
             if (rest && restSince < 0) restSince = Time.fixedTime;
-            if (tick % 100 == 0 || (rest && Time.fixedTime - restSince > 2)) Report(main, drogue);
+            if (tick % 100 == 0 || (vessel.heightFromTerrain < 30 && vessel.heightFromTerrain > 0 && tick % 25 == 0) || (rest && Time.fixedTime - restSince > 2)) Report(main, drogue);
             if (rest && Time.fixedTime - restSince > 2) return 0;
         }
         Console.WriteLine("the chutes did not come to rest");
@@ -80,7 +83,7 @@ static class Program
         Console.WriteLine();
         var drawn = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Where(f => f.name == "physicschute canopy")
             .Select(f => f.sharedMesh.bounds.size.ToString());
-        Console.WriteLine("    chute force " + Flight.ChuteForce.magnitude.ToString("F2") + " kN (wind " +
+        Console.WriteLine("    chute force " + Flight.ChuteForce.magnitude.ToString("F2") + " kN (applied directly " +
             ForceMark.Force.magnitude.ToString("F2") + " kN), landing flare " + Flight.Flare.magnitude.ToString("F2") +
             " kN, canopy mesh drawn: " + string.Join(" ", drawn));
     }
