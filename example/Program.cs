@@ -5,6 +5,7 @@
 // below: air density, gravity, drag from the drag cubes, height and situation; staging arms the
 // drogue, then the main.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -25,31 +26,15 @@ static class Program
         terrain.size = new Vector3(4000, 10, 4000);
         terrain.transform.position = new Vector3(0, -5, 0);
 
-        var craft = new GameObject("vessel");
-        vessel = craft.AddComponent<Vessel>();
-        vessel.mainBody = body;
-        craft.AddComponent<Flight>();
-        craft.AddComponent<ForceMark>();
-        Part pod = NewPart("mk1pod", craft.transform, Vector3.zero, 1);
-        vessel.rootPart = pod;
-        var rb = pod.gameObject.AddComponent<Rigidbody>();
-        rb.mass = 0.9f;
-        pod.gameObject.AddComponent<SphereCollider>().radius = Flight.PodRadius;
-        pod.DragCubes.Cubes.Add(new DragCube { Name = "DEFAULT", Size = new Vector3(1.25f, 1, 1.25f), Weight = 1 });
-        Part main = Chute("parachuteSingle", pod, new Vector3(0, 0.95f, 0), 2, 12f, 500f);
-        Part drogue = Chute("parachuteDrogue", pod, new Vector3(0.85f, 0.45f, 0), 3, 3.6f, 2500f);
-        main.FindModuleImplementing<physicschuteChute>().contactDiagnostics = true;
-
-        foreach (Part p in vessel.parts)
-            for (int i = 0; i < p.Modules.Count; i++) p.Modules[i].OnLoad(new ConfigNode());
-        foreach (Part p in vessel.parts)
-            for (int i = 0; i < p.Modules.Count; i++) p.Modules[i].OnStart(PartModule.StartState.Flying);
-
+        Part[] chutes = Craft(null);
+        Part main = chutes[0], drogue = chutes[1], pod = vessel.rootPart;
+        Rigidbody rb = pod.Rigidbody;
         pod.transform.position = new Vector3(0, 1800, 0);
         rb.velocity = new Vector3(6, -110, 0);
         var stockMain = main.FindModuleImplementing<ModuleParachute>();
         var stockDrogue = drogue.FindModuleImplementing<ModuleParachute>();
-        Console.WriteLine("stock auto-cut speed after OnStart: main " + stockMain.autoCutSpeed + ", drogue " + stockDrogue.autoCutSpeed);
+        Console.WriteLine("stock auto-cut speed after OnStart: main " + stockMain.autoCutSpeed + ", drogue " + stockDrogue.autoCutSpeed +
+            "; " + Housing(main) + "; " + Housing(drogue));
         float restSince = -1;
         for (int tick = 0; Time.fixedTime < 300; tick++)
         {
@@ -64,10 +49,82 @@ static class Program
                 p.FindModuleImplementing<physicschuteChute>().chutePhase == "Stowed");
             if (rest && restSince < 0) restSince = Time.fixedTime;
             if (tick % 100 == 0 || (vessel.heightFromTerrain < 30 && vessel.heightFromTerrain > 0 && tick % 25 == 0) || (rest && Time.fixedTime - restSince > 2)) Report(main, drogue);
-            if (rest && Time.fixedTime - restSince > 2) return 0;
+            if (rest && Time.fixedTime - restSince > 2) break;
         }
-        Console.WriteLine("the chutes did not come to rest");
-        return 1;
+        if (restSince < 0) { Console.WriteLine("the chutes did not come to rest"); return 1; }
+        Console.WriteLine("stock auto-cut speed now: main " + stockMain.autoCutSpeed + ", drogue " + stockDrogue.autoCutSpeed +
+            "; " + Housing(main) + "; " + Housing(drogue));
+
+        // Saving: the game calls OnSave on every module of every part into the part's nodes.
+        var saved = new Dictionary<string, ConfigNode>();
+        foreach (Part p in vessel.parts)
+            for (int i = 0; i < p.Modules.Count; i++) p.Modules[i].OnSave(saved[p.partInfo.name + i] = new ConfigNode());
+        foreach (var entry in saved)
+            if (entry.Value.GetValue("fabricOnGround") != null)
+                Console.WriteLine("saved " + entry.Key + ":\n" + string.Join("\n", entry.Value.ToString().TrimEnd('\n').Split('\n')
+                    .Select(line => "    " + (line.Length > 110 ? line.Substring(0, 110) + "... (" + line.Length + " chars)" : line))));
+
+        // Reloading: the old vessel goes (OnDisable, OnDestroy), a new one is made where it lay and
+        // its modules load the saved nodes. Then once more with the pose record damaged.
+        Vector3 lay = pod.transform.position;
+        Quaternion turn = pod.transform.rotation;
+        for (int round = 0; round < 2; round++)
+        {
+            MeshRenderer mainBase = main.FindModelTransform("base").GetComponent<MeshRenderer>();
+            UnityEngine.Object.Destroy(vessel.gameObject);
+            if (round == 0) Console.WriteLine("after OnDisable/OnDestroy: stock auto-cut speed main " + stockMain.autoCutSpeed +
+                ", drogue " + stockDrogue.autoCutSpeed + "; parachuteSingle housing " + (mainBase.enabled ? "stock" : "physicschute case"));
+            if (round == 1)
+            {
+                ConfigNode node = saved.Values.First(n => n.GetValue("awSettledPose038") != null);
+                string record = node.GetValue("awSettledPose038");
+                node.SetValue("awSettledPose038", record.Substring(0, 2000) + (record[2000] == 'A' ? 'B' : 'A') + record.Substring(2001), false);
+                Console.WriteLine("reload with the saved ground pose record damaged at character 2000");
+            }
+            else Console.WriteLine("reload");
+            chutes = Craft(saved);
+            main = chutes[0];
+            vessel.rootPart.transform.position = lay;
+            vessel.rootPart.transform.rotation = turn;
+            vessel.situation = Vessel.Situations.LANDED;
+            vessel.heightFromTerrain = 0;
+            for (int tick = 0; tick < 10; tick++) { PlayerLoop.FixedStep(); PlayerLoop.Frame(); }
+            Report(chutes);
+        }
+        return 0;
+    }
+
+    /// <summary>The capsule with its drogue and main chute, as the game loads a vessel: parts,
+    /// modules, OnLoad from the saved nodes (empty on a new launch) and OnStart.</summary>
+    static Part[] Craft(Dictionary<string, ConfigNode> saved)
+    {
+        var craft = new GameObject("vessel");
+        vessel = craft.AddComponent<Vessel>();
+        vessel.mainBody = FlightGlobals.Bodies[0];
+        craft.AddComponent<Flight>();
+        craft.AddComponent<ForceMark>();
+        Part pod = NewPart("mk1pod", craft.transform, Vector3.zero, 1);
+        vessel.rootPart = pod;
+        var rb = pod.gameObject.AddComponent<Rigidbody>();
+        rb.mass = 0.9f;
+        pod.gameObject.AddComponent<SphereCollider>().radius = Flight.PodRadius;
+        pod.DragCubes.Cubes.Add(new DragCube { Name = "DEFAULT", Size = new Vector3(1.25f, 1, 1.25f), Weight = 1 });
+        Part main = Chute("parachuteSingle", pod, new Vector3(0, 0.95f, 0), 2, 12f, 500f);
+        Part drogue = Chute("parachuteDrogue", pod, new Vector3(0.85f, 0.45f, 0), 3, 3.6f, 2500f);
+        main.FindModuleImplementing<physicschuteChute>().contactDiagnostics = true;
+
+        foreach (Part p in vessel.parts)
+            for (int i = 0; i < p.Modules.Count; i++)
+                p.Modules[i].OnLoad(saved == null ? new ConfigNode() : saved[p.partInfo.name + i]);
+        foreach (Part p in vessel.parts)
+            for (int i = 0; i < p.Modules.Count; i++) p.Modules[i].OnStart(PartModule.StartState.Flying);
+        return new[] { main, drogue };
+    }
+
+    /// <summary>Whose housing the part shows: the stock base and cap models, or the plug-in's case.</summary>
+    static string Housing(Part p)
+    {
+        return p.partInfo.name + " housing " + (p.FindModelTransform("base").GetComponent<MeshRenderer>().enabled ? "stock" : "physicschute case");
     }
 
     static void Report(params Part[] chutes)

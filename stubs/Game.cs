@@ -301,7 +301,7 @@ public class Vessel : MonoBehaviour
 public class ModuleParachute : PartModule
 {
     public enum deploymentStates { STOWED, ACTIVE, SEMIDEPLOYED, DEPLOYED, CUT }
-    public deploymentStates deploymentState = deploymentStates.STOWED;
+    [KSPField(isPersistant = true)] public deploymentStates deploymentState = deploymentStates.STOWED;
     public float areaDeployed = 3f, areaSemi = 0.5f, autoCutSpeed = 0.5f, deployAltitude = 1000f, spreadAngle;
     /// <summary>Here compared with the air density (kg/m³) the host sets on the vessel.</summary>
     public float minAirPressureToOpen = 0.04f;
