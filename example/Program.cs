@@ -38,7 +38,12 @@ static class Program
         float restSince = -1;
         for (int tick = 0; Time.fixedTime < 300; tick++)
         {
-            if (tick == 50) { Console.WriteLine("staging: drogue armed"); stockDrogue.Deploy(); }
+            if (tick == 50)
+            {
+                Console.WriteLine("staging: drogue and RC_radial armed");
+                stockDrogue.Deploy();
+                vessel.parts.Find(p => p.partInfo.name == "RC_radial").FindModuleImplementing<RealChute.RealChuteModule>().Deploy();
+            }
             if (stockMain.deploymentState == ModuleParachute.deploymentStates.STOWED && stockDrogue.deploymentState !=
                 ModuleParachute.deploymentStates.STOWED && vessel.heightFromTerrain > 0 && vessel.heightFromTerrain < 900)
             { Console.WriteLine("staging: main armed"); stockMain.Deploy(); }
@@ -55,12 +60,18 @@ static class Program
         Console.WriteLine("stock auto-cut speed now: main " + stockMain.autoCutSpeed + ", drogue " + stockDrogue.autoCutSpeed +
             "; " + Housing(main) + "; " + Housing(drogue));
 
-        // Saving: the game calls OnSave on every module of every part into the part's nodes.
+        // The vessel unloads and is saved: OnDisable on the plug-in's modules (the RealChute one
+        // keeps a checkpoint of its poses), then OnSave on every module into the part's nodes.
+        foreach (Part p in vessel.parts)
+        {
+            if (p.FindModuleImplementing<physicschuteChute>()) p.FindModuleImplementing<physicschuteChute>().OnDisable();
+            if (p.FindModuleImplementing<physicschuteRealChute>()) p.FindModuleImplementing<physicschuteRealChute>().OnDisable();
+        }
         var saved = new Dictionary<string, ConfigNode>();
         foreach (Part p in vessel.parts)
             for (int i = 0; i < p.Modules.Count; i++) p.Modules[i].OnSave(saved[p.partInfo.name + i] = new ConfigNode());
         foreach (var entry in saved)
-            if (entry.Value.GetValue("fabricOnGround") != null)
+            if (entry.Value.ToString() != "" && !entry.Key.StartsWith("RC_stack"))
                 Console.WriteLine("saved " + entry.Key + ":\n" + string.Join("\n", entry.Value.ToString().TrimEnd('\n').Split('\n')
                     .Select(line => "    " + (line.Length > 110 ? line.Substring(0, 110) + "... (" + line.Length + " chars)" : line))));
 
@@ -112,6 +123,13 @@ static class Program
         Part main = Chute("parachuteSingle", pod, new Vector3(0, 0.95f, 0), 2, 12f, 500f);
         Part drogue = Chute("parachuteDrogue", pod, new Vector3(0.85f, 0.45f, 0), 3, 3.6f, 2500f);
         main.FindModuleImplementing<physicschuteChute>().contactDiagnostics = true;
+        // A radial RealChute part with a clustered main of three canopies and a Kevlar drogue, and
+        // one with more parachute records than the plug-in takes.
+        RealChutePart("RC_radial", pod, new Vector3(-0.85f, 0.45f, 0), 4,
+            new RealChute.Parachute { deployedDiameter = 14f, preDeployedDiameter = 2.5f, canopyCount = 3, parachuteName = "main", capName = "cap", deploymentAlt = 600 },
+            new RealChute.Parachute { deployedDiameter = 2.5f, preDeployedDiameter = 0.8f, material = "Kevlar", parachuteName = "drogue", deploymentAlt = 2500 });
+        RealChutePart("RC_stack", pod, new Vector3(0, 0.45f, -0.85f), 5,
+            Enumerable.Range(0, 9).Select(i => new RealChute.Parachute { parachuteName = "canopy" + i }).ToArray());
 
         foreach (Part p in vessel.parts)
             for (int i = 0; i < p.Modules.Count; i++)
@@ -119,6 +137,21 @@ static class Program
         foreach (Part p in vessel.parts)
             for (int i = 0; i < p.Modules.Count; i++) p.Modules[i].OnStart(PartModule.StartState.Flying);
         return new[] { main, drogue };
+    }
+
+    static Part RealChutePart(string name, Part pod, Vector3 at, uint id, params RealChute.Parachute[] parachutes)
+    {
+        Part p = NewPart(name, pod.transform, at, id);
+        p.parent = pod;
+        Model(p, "cap", new Vector3(0, 0.2f, 0), new Vector3(0.4f, 0.1f, 0.4f));
+        var native = p.AddModule<RealChute.RealChuteModule>();
+        foreach (RealChute.Parachute c in parachutes)
+        {
+            Model(p, c.parachuteName, new Vector3(0, 0.25f, 0), new Vector3(0.3f, 0.3f, 0.3f));
+            native.parachutes.Add(c);
+        }
+        p.AddModule<physicschuteRealChute>();
+        return p;
     }
 
     /// <summary>Whose housing the part shows: the stock base and cap models, or the plug-in's case.</summary>
@@ -138,6 +171,13 @@ static class Program
                 " \"" + c.chutePhase + "\" area " + c.areaPct.ToString("F1") + "%");
         }
         Console.WriteLine();
+        foreach (Part p in vessel.parts)
+        {
+            var adapter = p.FindModuleImplementing<physicschuteRealChute>();
+            if (adapter) Console.WriteLine("    " + p.partInfo.name + " canopies " + adapter.activeCanopies + ": " + string.Join(", ",
+                p.FindModuleImplementing<RealChute.RealChuteModule>().parachutes.Take(3).Select(c => c.parachuteName + " " + c.DeploymentState +
+                " x" + c.canopyCount + " " + c.currentArea.ToString("F1") + " m2")));
+        }
         var drawn = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Where(f => f.name == "physicschute canopy")
             .Select(f => f.sharedMesh.bounds.size.ToString());
         Console.WriteLine("    chute force " + Flight.ChuteForce.magnitude.ToString("F2") + " kN (applied directly " +
