@@ -50,11 +50,12 @@ static class Program
             PlayerLoop.FixedStep();
             PlayerLoop.Frame();
             // A chute that fell back to stock lies stowed and is done too.
-            bool rest = Time.fixedTime > 10 && new[] { main, drogue }.All(p => p.FindModuleImplementing<physicschuteChute>().chutePhase == "At rest" ||
-                p.FindModuleImplementing<physicschuteChute>().chutePhase == "Stowed");
+            bool rest = Time.fixedTime > 10 && new[] { main, drogue }.Select(p => p.FindModuleImplementing<physicschuteChute>().chutePhase)
+                .All(phase => phase == "At rest" || phase == "Stowed");
             if (rest && restSince < 0) restSince = Time.fixedTime;
-            if (tick % 100 == 0 || (vessel.heightFromTerrain < 30 && vessel.heightFromTerrain > 0 && tick % 25 == 0) || (rest && Time.fixedTime - restSince > 2)) Report(main, drogue);
-            if (rest && Time.fixedTime - restSince > 2) break;
+            bool done = rest && Time.fixedTime - restSince > 2;
+            if (tick % 100 == 0 || (vessel.heightFromTerrain < 30 && vessel.heightFromTerrain > 0 && tick % 25 == 0) || done) Report(main, drogue);
+            if (done) break;
         }
         if (restSince < 0) { Console.WriteLine("the chutes did not come to rest"); return 1; }
         Console.WriteLine("stock auto-cut speed now: main " + stockMain.autoCutSpeed + ", drogue " + stockDrogue.autoCutSpeed +
@@ -64,8 +65,10 @@ static class Program
         // keeps a checkpoint of its poses), then OnSave on every module into the part's nodes.
         foreach (Part p in vessel.parts)
         {
-            if (p.FindModuleImplementing<physicschuteChute>()) p.FindModuleImplementing<physicschuteChute>().OnDisable();
-            if (p.FindModuleImplementing<physicschuteRealChute>()) p.FindModuleImplementing<physicschuteRealChute>().OnDisable();
+            var chute = p.FindModuleImplementing<physicschuteChute>();
+            var adapter = p.FindModuleImplementing<physicschuteRealChute>();
+            if (chute) chute.OnDisable();
+            if (adapter) adapter.OnDisable();
         }
         var saved = new Dictionary<string, ConfigNode>();
         foreach (Part p in vessel.parts)

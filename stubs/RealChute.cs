@@ -29,7 +29,7 @@ namespace RealChute
     {
         public List<Parachute> parachutes = new List<Parachute>();
         public float cutSpeed = 0.5f, minAirDensity = 0.04f;
-        bool armed;
+        [KSPField(isPersistant = true)] bool armed;
 
         /// <summary>Staging: arms every stowed parachute.</summary>
         public void Deploy() { armed = true; }
@@ -67,7 +67,6 @@ namespace RealChute
         public override void OnSave(ConfigNode node)
         {
             base.OnSave(node);
-            node.SetValue("armed", armed.ToString(), true);
             for (int i = 0; i < parachutes.Count; i++)
                 node.SetValue("parachute" + i, parachutes[i].DeploymentState + " " +
                     parachutes[i].currentArea.ToString("R", CultureInfo.InvariantCulture) + " " +
@@ -77,7 +76,6 @@ namespace RealChute
         public override void OnLoad(ConfigNode node)
         {
             base.OnLoad(node);
-            armed = node.GetValue("armed") == "True";
             for (int i = 0; i < parachutes.Count; i++)
             {
                 string saved = node.GetValue("parachute" + i);
