@@ -15,17 +15,7 @@ static class Program
 
     static int Main()
     {
-        HighLogic.LoadedSceneIsFlight = true;
-        var body = new GameObject("planet").AddComponent<CelestialBody>();
-        body.bodyName = "Planet";
-        body.position = new Vector3d(0, -600000, 0);
-        // The polar axis lies along z, so the landing site under the origin is on the equator.
-        body.transform.rotation = Quaternion.AngleAxis(90, Vector3.right);
-        FlightGlobals.Bodies.Add(body);
-        var terrain = new GameObject("terrain").AddComponent<TerrainCollider>();
-        terrain.size = new Vector3(4000, 10, 4000);
-        terrain.transform.position = new Vector3(0, -5, 0);
-
+        Scene();
         Part[] chutes = Craft(null);
         Part main = chutes[0], drogue = chutes[1], pod = vessel.rootPart;
         Rigidbody rb = pod.Rigidbody;
@@ -38,15 +28,7 @@ static class Program
         float restSince = -1;
         for (int tick = 0; Time.fixedTime < 300; tick++)
         {
-            if (tick == 50)
-            {
-                Console.WriteLine("staging: drogue and RC_radial armed");
-                stockDrogue.Deploy();
-                vessel.parts.Find(p => p.partInfo.name == "RC_radial").FindModuleImplementing<RealChute.RealChuteModule>().Deploy();
-            }
-            if (stockMain.deploymentState == ModuleParachute.deploymentStates.STOWED && stockDrogue.deploymentState !=
-                ModuleParachute.deploymentStates.STOWED && vessel.heightFromTerrain > 0 && vessel.heightFromTerrain < 900)
-            { Console.WriteLine("staging: main armed"); stockMain.Deploy(); }
+            Stage(tick, main, drogue);
             PlayerLoop.FixedStep();
             PlayerLoop.Frame();
             // A chute that fell back to stock lies stowed and is done too.
@@ -61,18 +43,7 @@ static class Program
         Console.WriteLine("stock auto-cut speed now: main " + stockMain.autoCutSpeed + ", drogue " + stockDrogue.autoCutSpeed +
             "; " + Housing(main) + "; " + Housing(drogue));
 
-        // The vessel unloads and is saved: OnDisable on the plug-in's modules (the RealChute one
-        // keeps a checkpoint of its poses), then OnSave on every module into the part's nodes.
-        foreach (Part p in vessel.parts)
-        {
-            var chute = p.FindModuleImplementing<physicschuteChute>();
-            var adapter = p.FindModuleImplementing<physicschuteRealChute>();
-            if (chute) chute.OnDisable();
-            if (adapter) adapter.OnDisable();
-        }
-        var saved = new Dictionary<string, ConfigNode>();
-        foreach (Part p in vessel.parts)
-            for (int i = 0; i < p.Modules.Count; i++) p.Modules[i].OnSave(saved[p.partInfo.name + i] = new ConfigNode());
+        Dictionary<string, ConfigNode> saved = Unload();
         foreach (var entry in saved)
             if (entry.Value.ToString() != "" && !entry.Key.StartsWith("RC_stack"))
                 Console.WriteLine("saved " + entry.Key + ":\n" + string.Join("\n", entry.Value.ToString().TrimEnd('\n').Split('\n')
@@ -90,27 +61,90 @@ static class Program
                 ", drogue " + stockDrogue.autoCutSpeed + "; parachuteSingle housing " + (mainBase.enabled ? "stock" : "physicschute case"));
             if (round == 1)
             {
-                ConfigNode node = saved.Values.First(n => n.GetValue("awSettledPose038") != null);
-                string record = node.GetValue("awSettledPose038");
-                node.SetValue("awSettledPose038", record.Substring(0, 2000) + (record[2000] == 'A' ? 'B' : 'A') + record.Substring(2001), false);
+                Damage(saved);
                 Console.WriteLine("reload with the saved ground pose record damaged at character 2000");
             }
             else Console.WriteLine("reload");
-            chutes = Craft(saved);
+            chutes = Reload(saved, lay, turn);
             main = chutes[0];
-            vessel.rootPart.transform.position = lay;
-            vessel.rootPart.transform.rotation = turn;
-            vessel.situation = Vessel.Situations.LANDED;
-            vessel.heightFromTerrain = 0;
-            for (int tick = 0; tick < 10; tick++) { PlayerLoop.FixedStep(); PlayerLoop.Frame(); }
             Report(chutes);
         }
         return 0;
     }
 
+    /// <summary>The flight scene: a planet and its ground.</summary>
+    internal static void Scene()
+    {
+        HighLogic.LoadedSceneIsFlight = true;
+        var body = new GameObject("planet").AddComponent<CelestialBody>();
+        body.bodyName = "Planet";
+        body.position = new Vector3d(0, -600000, 0);
+        // The polar axis lies along z, so the landing site under the origin is on the equator.
+        body.transform.rotation = Quaternion.AngleAxis(90, Vector3.right);
+        FlightGlobals.Bodies.Add(body);
+        var terrain = new GameObject("terrain").AddComponent<TerrainCollider>();
+        terrain.size = new Vector3(4000, 10, 4000);
+        terrain.transform.position = new Vector3(0, -5, 0);
+    }
+
+    /// <summary>Staging: the drogue and RC_radial at tick 50, the main once the drogue is out and
+    /// the vessel is above ground and below 900 m.</summary>
+    internal static void Stage(int tick, Part main, Part drogue)
+    {
+        var stockMain = main.FindModuleImplementing<ModuleParachute>();
+        var stockDrogue = drogue.FindModuleImplementing<ModuleParachute>();
+        if (tick == 50)
+        {
+            Console.WriteLine("staging: drogue and RC_radial armed");
+            stockDrogue.Deploy();
+            vessel.parts.Find(p => p.partInfo.name == "RC_radial").FindModuleImplementing<RealChute.RealChuteModule>().Deploy();
+        }
+        if (stockMain.deploymentState == ModuleParachute.deploymentStates.STOWED && stockDrogue.deploymentState !=
+            ModuleParachute.deploymentStates.STOWED && vessel.heightFromTerrain > 0 && vessel.heightFromTerrain < 900)
+        { Console.WriteLine("staging: main armed"); stockMain.Deploy(); }
+    }
+
+    /// <summary>The vessel unloads and is saved: OnDisable on the plug-in's modules (the RealChute
+    /// one keeps a checkpoint of its poses), then OnSave on every module into the part's nodes.</summary>
+    internal static Dictionary<string, ConfigNode> Unload()
+    {
+        foreach (Part p in vessel.parts)
+        {
+            var chute = p.FindModuleImplementing<physicschuteChute>();
+            var adapter = p.FindModuleImplementing<physicschuteRealChute>();
+            if (chute) chute.OnDisable();
+            if (adapter) adapter.OnDisable();
+        }
+        var saved = new Dictionary<string, ConfigNode>();
+        foreach (Part p in vessel.parts)
+            for (int i = 0; i < p.Modules.Count; i++) p.Modules[i].OnSave(saved[p.partInfo.name + i] = new ConfigNode());
+        return saved;
+    }
+
+    /// <summary>Alters one character of the saved ground pose record.</summary>
+    internal static void Damage(Dictionary<string, ConfigNode> saved)
+    {
+        ConfigNode node = saved.Values.First(n => n.GetValue("awSettledPose038") != null);
+        string record = node.GetValue("awSettledPose038");
+        node.SetValue("awSettledPose038", record.Substring(0, 2000) + (record[2000] == 'A' ? 'B' : 'A') + record.Substring(2001), false);
+    }
+
+    /// <summary>A new vessel made from the saved nodes where the old one lay, landed, run for ten
+    /// ticks.</summary>
+    internal static Part[] Reload(Dictionary<string, ConfigNode> saved, Vector3 lay, Quaternion turn)
+    {
+        Part[] chutes = Craft(saved);
+        vessel.rootPart.transform.position = lay;
+        vessel.rootPart.transform.rotation = turn;
+        vessel.situation = Vessel.Situations.LANDED;
+        vessel.heightFromTerrain = 0;
+        for (int tick = 0; tick < 10; tick++) { PlayerLoop.FixedStep(); PlayerLoop.Frame(); }
+        return chutes;
+    }
+
     /// <summary>The capsule with its drogue and main chute, as the game loads a vessel: parts,
     /// modules, OnLoad from the saved nodes (empty on a new launch) and OnStart.</summary>
-    static Part[] Craft(Dictionary<string, ConfigNode> saved)
+    internal static Part[] Craft(Dictionary<string, ConfigNode> saved)
     {
         var craft = new GameObject("vessel");
         vessel = craft.AddComponent<Vessel>();
@@ -142,7 +176,7 @@ static class Program
         return new[] { main, drogue };
     }
 
-    static Part RealChutePart(string name, Part pod, Vector3 at, uint id, params RealChute.Parachute[] parachutes)
+    internal static Part RealChutePart(string name, Part pod, Vector3 at, uint id, params RealChute.Parachute[] parachutes)
     {
         Part p = NewPart(name, pod.transform, at, id);
         p.parent = pod;
