@@ -28,12 +28,10 @@ static class Program
         float restSince = -1;
         for (int tick = 0; Time.fixedTime < 300; tick++)
         {
-            Stage(tick, main, drogue);
+            Stage(tick, stockMain, stockDrogue);
             PlayerLoop.FixedStep();
             PlayerLoop.Frame();
-            // A chute that fell back to stock lies stowed and is done too.
-            bool rest = Time.fixedTime > 10 && new[] { main, drogue }.Select(p => p.FindModuleImplementing<physicschuteChute>().chutePhase)
-                .All(phase => phase == "At rest" || phase == "Stowed");
+            bool rest = Resting(main, drogue);
             if (rest && restSince < 0) restSince = Time.fixedTime;
             bool done = rest && Time.fixedTime - restSince > 2;
             if (tick % 100 == 0 || (vessel.heightFromTerrain < 30 && vessel.heightFromTerrain > 0 && tick % 25 == 0) || done) Report(main, drogue);
@@ -89,10 +87,8 @@ static class Program
 
     /// <summary>Staging: the drogue and RC_radial at tick 50, the main once the drogue is out and
     /// the vessel is above ground and below 900 m.</summary>
-    internal static void Stage(int tick, Part main, Part drogue)
+    internal static void Stage(int tick, ModuleParachute stockMain, ModuleParachute stockDrogue)
     {
-        var stockMain = main.FindModuleImplementing<ModuleParachute>();
-        var stockDrogue = drogue.FindModuleImplementing<ModuleParachute>();
         if (tick == 50)
         {
             Console.WriteLine("staging: drogue and RC_radial armed");
@@ -102,6 +98,14 @@ static class Program
         if (stockMain.deploymentState == ModuleParachute.deploymentStates.STOWED && stockDrogue.deploymentState !=
             ModuleParachute.deploymentStates.STOWED && vessel.heightFromTerrain > 0 && vessel.heightFromTerrain < 900)
         { Console.WriteLine("staging: main armed"); stockMain.Deploy(); }
+    }
+
+    /// <summary>Whether both chutes are at rest after the first ten seconds; a chute that fell back
+    /// to stock lies stowed and is done too.</summary>
+    internal static bool Resting(Part main, Part drogue)
+    {
+        return Time.fixedTime > 10 && new[] { main, drogue }.Select(p => p.FindModuleImplementing<physicschuteChute>().chutePhase)
+            .All(phase => phase == "At rest" || phase == "Stowed");
     }
 
     /// <summary>The vessel unloads and is saved: OnDisable on the plug-in's modules (the RealChute
@@ -194,8 +198,10 @@ static class Program
     /// <summary>Whose housing the part shows: the stock base and cap models, or the plug-in's case.</summary>
     static string Housing(Part p)
     {
-        return p.partInfo.name + " housing " + (p.FindModelTransform("base").GetComponent<MeshRenderer>().enabled ? "stock" : "physicschute case");
+        return p.partInfo.name + " housing " + (StockHousing(p) ? "stock" : "physicschute case");
     }
+
+    internal static bool StockHousing(Part p) { return p.FindModelTransform("base").GetComponent<MeshRenderer>().enabled; }
 
     static void Report(params Part[] chutes)
     {

@@ -42,12 +42,12 @@ public sealed class Descent
             var adapter = Program.vessel.parts.Find(p => p.partInfo.name == "RC_radial").FindModuleImplementing<physicschuteRealChute>();
             StartMainAutoCut = stockMain.autoCutSpeed;
             StartDrogueAutoCut = stockDrogue.autoCutSpeed;
-            StartMainCase = !main.FindModelTransform("base").GetComponent<MeshRenderer>().enabled;
+            StartMainCase = !Program.StockHousing(main);
             Vessel vessel = Program.vessel;
             Vector3 east = Vector3.Cross(vessel.mainBody.transform.up, vessel.upAxis).normalized;
             for (int tick = 0; Time.fixedTime < 150; tick++)
             {
-                Program.Stage(tick, main, drogue);
+                Program.Stage(tick, stockMain, stockDrogue);
                 PlayerLoop.FixedStep();
                 PlayerLoop.Frame();
                 MaxMainArea = Math.Max(MaxMainArea, mainChute.areaPct);
@@ -56,13 +56,12 @@ public sealed class Descent
                 if (vessel.heightFromTerrain > 100) FlareHigh = Math.Max(FlareHigh, Flight.Flare.magnitude);
                 if (vessel.heightFromTerrain > 0 && vessel.heightFromTerrain < 20) FlareLow = Math.Max(FlareLow, Flight.Flare.magnitude);
                 if (vessel.situation == Vessel.Situations.FLYING) EastSpeed = Vector3.Dot(rb.velocity, east);
-                if (Time.fixedTime > 10 && new[] { mainChute, drogue.FindModuleImplementing<physicschuteChute>() }
-                    .All(c => c.chutePhase == "At rest" || c.chutePhase == "Stowed")) break;
+                if (Program.Resting(main, drogue)) break;
             }
             RestPhase = mainChute.chutePhase;
             EndMainState = stockMain.deploymentState;
             EndDrogueAutoCut = stockDrogue.autoCutSpeed;
-            EndDrogueStockHousing = drogue.FindModelTransform("base").GetComponent<MeshRenderer>().enabled;
+            EndDrogueStockHousing = Program.StockHousing(drogue);
             CanopyLowest = UnityEngine.Object.FindObjectsOfType<MeshFilter>().Where(f => f.name == "physicschute canopy")
                 .Min(f => f.sharedMesh.vertices.Min(v => f.transform.TransformPoint(v).y));
             FlightLog = log.ToString();
