@@ -117,14 +117,14 @@ public sealed class physicschuteChute : PartModule
     bool wasHolding;
     bool hullSetupLogged;
     bool hullPanelLogged;
-    readonly GroundAnchor039 frozenAnchor = new GroundAnchor039();
+    readonly GroundAnchor frozenAnchor = new GroundAnchor();
     /// <summary>
     /// Config keys for the saved ground snapshot, the ground sleep time and the frozen anchor.
     /// </summary>
     const string GroundKey = "awSettledPose038";
     const string GroundTimeKey = "awGroundTime039";
     const string GroundAnchorKey = "awGroundAnchor039";
-    GroundSleep039 groundSleep;
+    GroundSleep groundSleep;
     string storedGround;
     string storedAnchor;
     /// <summary>
@@ -195,7 +195,7 @@ public sealed class physicschuteChute : PartModule
             if (!meshFrozen || !frozenAnchor.TryGet(vessel.mainBody, out anchorPosition, out anchorRotation))
                 anchorRotation = Quaternion.identity;
             Quaternion inverse = Quaternion.Inverse(anchorRotation);
-            storedGround = SavedGround038.Write(cloth, part.flightID,
+            storedGround = SavedGround.Write(cloth, part.flightID,
                 Convert3.V3(inverse * t.right), Convert3.V3(inverse * t.up),
                 Convert3.V3(inverse * t.forward), true);
             // The anchor string is only refreshed while frozen, so an unfrozen canopy keeps
@@ -386,7 +386,7 @@ public sealed class physicschuteChute : PartModule
             Transform wt = part.transform;
             // The snapshot is read against the current part axes; on rejection the solver keeps
             // the scalar restore from above.
-            bool settled = SavedGround038.Read(cloth, storedGround, part.flightID,
+            bool settled = SavedGround.Read(cloth, storedGround, part.flightID,
                 Convert3.V3(wt.right), Convert3.V3(wt.up), Convert3.V3(wt.forward), true);
             Debug.Log("[physicschute] ground snapshot " + (settled ? "restored" : "ignored; scalar recovery"));
             // A sleeping state without a usable snapshot cannot be frozen, so the sleep and its
@@ -871,7 +871,7 @@ public sealed class physicschuteChute : PartModule
         if (!drogueTick && transfer && isRelaxed && !holdPhysics && densityForPhysics > 0f &&
             wind.sqrMagnitude > 0.01f && aerodynamicWind.sqrMagnitude > 6f) {
             Vector3 normal = vessel.upAxis;
-            Vector3 slip = Convert3.U(WindSlip038.Lateral(Convert3.V3(wind),
+            Vector3 slip = Convert3.U(WindSlip.Lateral(Convert3.V3(wind),
                 Convert3.V3(flow), Convert3.V3(normal)));
             Vector3 force = slip * (0.00014f * densityForPhysics * aerodynamicWind.magnitude *
                                     Mathf.PI * cloth.Radius * cloth.Radius * cloth.Area);

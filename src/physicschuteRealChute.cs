@@ -76,7 +76,7 @@ public sealed class physicschuteRealChute : PartModule
     sealed class Group
     {
         readonly int slot;
-        readonly RealChute039.Binding binding;
+        readonly RealChuteReader.Binding binding;
         readonly object native;
         /// <summary>
         /// Persisted key prefix; for slot 2, canopy 0's line value is stored under
@@ -105,7 +105,7 @@ public sealed class physicschuteRealChute : PartModule
         Renderer[] renderers;
         bool[] enabledBefore;
         string nativeName;
-        RealChute039.Sample geometry;
+        RealChuteReader.Sample geometry;
         /// <summary>
         /// Countdown in seconds until the native geometry is read and compared again.
         /// </summary>
@@ -115,8 +115,8 @@ public sealed class physicschuteRealChute : PartModule
         /// Part-local ejection direction; radial parts point it away from their parent.
         /// </summary>
         Vector3 outlet;
-        GroundSleep039 sleep;
-        readonly GroundAnchor039 frozenAnchor = new GroundAnchor039();
+        GroundSleep sleep;
+        readonly GroundAnchor frozenAnchor = new GroundAnchor();
         readonly TouchdownGate touch = new TouchdownGate();
         Canopy[] canopies;
         float lastTick;
@@ -134,7 +134,7 @@ public sealed class physicschuteRealChute : PartModule
         public bool Failed { get; private set; }
         public int LiveCount { get { return canopies == null ? 0 : canopies.Length; } }
 
-        public Group(int index, RealChute039.Binding b, object chute)
+        public Group(int index, RealChuteReader.Binding b, object chute)
         {
             slot = index;
             binding = b;
@@ -250,10 +250,10 @@ public sealed class physicschuteRealChute : PartModule
         {
             // Deterministic for a given part, slot, name and index. Save and Restore pass the same
             // id, so a stored mesh reads back into the same canopy.
-            return RealChute039.Seed(m.part.flightID, slot, nativeName, index);
+            return RealChuteReader.Seed(m.part.flightID, slot, nativeName, index);
         }
 
-        void Begin(physicschuteRealChute m, RealChute039.Sample s, Vector3 axis,
+        void Begin(physicschuteRealChute m, RealChuteReader.Sample s, Vector3 axis,
             Vector3 launch, float fill, float line, float[] lines = null, float[] ages = null)
         {
             // One solver per sampled canopy: a Cloth for main canopies, a DrogueSolver for
@@ -262,12 +262,12 @@ public sealed class physicschuteRealChute : PartModule
             canopies = new Canopy[s.Count];
             for (int i = 0; i < canopies.Length; ++i)
             {
-                var dir = RealChute039.Direction(axis, m.part.transform.right, canopies.Length, i);
+                var dir = RealChuteReader.Direction(axis, m.part.transform.right, canopies.Length, i);
                 float wl = lines == null ? line : lines[i];
                 IChutePhysics solver;
                 if (!s.Drogue) solver = new Cloth(s.Radius, s.Reef, Id(m, i), Convert3.V3(dir), wl, fill);
                 else solver = new DrogueSolver(s.Radius, s.Reef, Id(m, i), Convert3.V3(dir), wl, fill);
-                solver.EjectionAxis = Convert3.V3(RealChute039.Direction(launch, m.part.transform.right, canopies.Length, i));
+                solver.EjectionAxis = Convert3.V3(RealChuteReader.Direction(launch, m.part.transform.right, canopies.Length, i));
                 solver.MountSide = Convert3.V3(m.part.transform.right);
                 if (ages != null) solver.RestorePose(ages[i], true);
                 canopies[i] = new Canopy(solver, m.part);
@@ -294,7 +294,7 @@ public sealed class physicschuteRealChute : PartModule
         /// is accepted. For example, a saved time of 12 on a vessel that is no longer low is
         /// rejected.
         /// </summary>
-        bool Restore(physicschuteRealChute m, RealChute039.Sample s, Vector3 axis, Vector3 launch, bool support)
+        bool Restore(physicschuteRealChute m, RealChuteReader.Sample s, Vector3 axis, Vector3 launch, bool support)
         {
             var saved = m.stored;
             double elapsed = saved == null ? double.NaN : Scalar(saved.GetValue(key + "time"));
@@ -322,7 +322,7 @@ public sealed class physicschuteRealChute : PartModule
                 // live.
                 if (!(paid >= 0d && paid <= 1d)) { Clear(); return false; }
                 c.RestoreMaterial((float)paid);
-                if (!SavedGround038.Read(c.Physics, saved.GetValue(prefix + "mesh"), Id(m, i),
+                if (!SavedGround.Read(c.Physics, saved.GetValue(prefix + "mesh"), Id(m, i),
                     Convert3.V3(transform.right), Convert3.V3(transform.up), Convert3.V3(transform.forward), true))
                 { Clear(); return false; }
             }
@@ -360,7 +360,7 @@ public sealed class physicschuteRealChute : PartModule
                 var inverse_rotation = Quaternion.Inverse(saved_rotation);
                 for (int i = 0; i < canopies.Length; ++i)
                 {
-                    ground[i] = SavedGround038.Write(canopies[i].Physics, Id(m, i),
+                    ground[i] = SavedGround.Write(canopies[i].Physics, Id(m, i),
                         Convert3.V3(inverse_rotation * transform.right), Convert3.V3(inverse_rotation * transform.up),
                         Convert3.V3(inverse_rotation * transform.forward), true);
                     // All meshes are written before the node is touched, so an empty result leaves
@@ -418,7 +418,7 @@ public sealed class physicschuteRealChute : PartModule
             // A stowed chute drops any cloth and is marked observed, so a later deployment starts
             // fresh.
             var phase = binding.ReadPhase(native);
-            if (phase == RealChute039.Phase.Stowed)
+            if (phase == RealChuteReader.Phase.Stowed)
             {
                 if (canopies != null) Clear();
                 observed = true;
@@ -541,7 +541,7 @@ public sealed class physicschuteRealChute : PartModule
             for (int i = 0; i < canopies.Length; ++i)
             {
                 var c = canopies[i];
-                var dir = RealChute039.Direction(direction, m.part.transform.right, canopies.Length, i);
+                var dir = RealChuteReader.Direction(direction, m.part.transform.right, canopies.Length, i);
                 // Each canopy receives the full relative-wind speed along its own fanned
                 // direction.
                 c.Tick(m, sample, anchor, dir * wind.magnitude, velocity, rb, dt, airDensity, support, phaseBoundary);
@@ -635,7 +635,7 @@ public sealed class physicschuteRealChute : PartModule
         /// Advances one solver by one fixed step and throws on non-finite results, which makes the
         /// group fail.
         /// </summary>
-        public void Tick(physicschuteRealChute m, RealChute039.Sample s, Vector3 anchor, Vector3 raw, Vector3 velocity,
+        public void Tick(physicschuteRealChute m, RealChuteReader.Sample s, Vector3 anchor, Vector3 raw, Vector3 velocity,
             Rigidbody rb, float dt, float density, bool ground, bool restart)
         {
             // Continuity requires a previous tick, no restart and no scene rebase detected between
@@ -675,10 +675,10 @@ public sealed class physicschuteRealChute : PartModule
             }
             hadContact = wantsContacts && contacts.CandidateCount > 0;
             Physics.MountSide = Convert3.V3(m.part.transform.right);
-            if (drogue) ((DrogueSolver)Physics).ExternalFill039 = s.Fill;
-            else ((Cloth)Physics).ExternalFill039 = s.Fill;
+            if (drogue) ((DrogueSolver)Physics).ExternalFill = s.Fill;
+            else ((Cloth)Physics).ExternalFill = s.Fill;
             int rejectedBeforeStep = Physics.RejectedContactSteps;
-            Physics.Step(dt, local, density, Convert3.V3(gravity), s.State != RealChute039.Phase.Reefed,
+            Physics.Step(dt, local, density, Convert3.V3(gravity), s.State != RealChuteReader.Phase.Reefed,
                 hadContact ? contacts : null, ground, Ground, ground_motion);
             if (!(Physics.Area >= 0f && Physics.Area <= 1f))
                 throw new InvalidOperationException("non-finite RealChute fabric");
@@ -774,9 +774,9 @@ public sealed class physicschuteRealChute : PartModule
         for (int i = 0; i < part.Modules.Count; ++i)
         {
             var module = part.Modules[i];
-            if (!RealChute039.Binding.IsRealModule(module)) continue;
+            if (!RealChuteReader.Binding.IsRealModule(module)) continue;
             foundModule = true;
-            var b = new RealChute039.Binding(module);
+            var b = new RealChuteReader.Binding(module);
             var records = b.Records(module);
             if (records == null || records.Count == 0) continue;
             for (int j = 0; j < records.Count; ++j)

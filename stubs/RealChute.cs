@@ -1,5 +1,5 @@
 // Stand-in for the third-party RealChute module, which can't be had here: the types and members
-// that src/physicschute/RealChute039.cs looks up by reflection, and a plain version of what the
+// that src/physicschute/RealChuteReader.cs looks up by reflection, and a plain version of what the
 // module does with them. Once armed, each parachute predeploys in air dense enough, opens fully
 // below its deployment height, grows its area toward the disc of its diameter over its opening
 // time, pulls on the part with that area, and is cut once the vessel is landed and slower than

@@ -154,11 +154,11 @@ public class SavedGroundRecordTests
     [Fact]
     public void RecordRestoresThePoseOntoAMatchingCanopy()
     {
-        string record = SavedGround038.Write(Landed(), 9, X, Y, Z);
+        string record = SavedGround.Write(Landed(), 9, X, Y, Z);
         Assert.NotNull(record);
         Cloth onto = Landed(seed: 8);
         onto.P[0] = new V(3, 3, 3);
-        Assert.True(SavedGround038.Read(onto, record, 9, X, Y, Z));
+        Assert.True(SavedGround.Read(onto, record, 9, X, Y, Z));
         V[] want = Landed().P;
         for (int i = 0; i < 648; i++) Assert.True((onto.P[i] - want[i]).Sq < 1e-5f, "point " + i);
     }
@@ -166,18 +166,18 @@ public class SavedGroundRecordTests
     [Fact]
     public void DamagedOrMismatchedRecordsChangeNothing()
     {
-        string record = SavedGround038.Write(Landed(), 9, X, Y, Z);
+        string record = SavedGround.Write(Landed(), 9, X, Y, Z);
         Cloth onto = Landed();
         V before = onto.P[100];
         string damaged = record.Substring(0, 2000) + (record[2000] == 'A' ? 'B' : 'A') + record.Substring(2001);
-        Assert.False(SavedGround038.Read(onto, damaged, 9, X, Y, Z));
-        Assert.False(SavedGround038.Read(onto, record, 10, X, Y, Z));
-        Assert.False(SavedGround038.Read(onto, record.Substring(4), 9, X, Y, Z));
-        Assert.False(SavedGround038.Read(Landed(6), record, 9, X, Y, Z));
-        Assert.False(SavedGround038.Read(onto, record, 9, X, Y, Z * -1));
+        Assert.False(SavedGround.Read(onto, damaged, 9, X, Y, Z));
+        Assert.False(SavedGround.Read(onto, record, 10, X, Y, Z));
+        Assert.False(SavedGround.Read(onto, record.Substring(4), 9, X, Y, Z));
+        Assert.False(SavedGround.Read(Landed(6), record, 9, X, Y, Z));
+        Assert.False(SavedGround.Read(onto, record, 9, X, Y, Z * -1));
         Assert.Equal(before, onto.P[100]);
-        Assert.Null(SavedGround038.Write(Landed(lines: 0.5f), 9, X, Y, Z));
-        Assert.Null(SavedGround038.Write(Landed(), 9, X, Y, Z * -1));
+        Assert.Null(SavedGround.Write(Landed(lines: 0.5f), 9, X, Y, Z));
+        Assert.Null(SavedGround.Write(Landed(), 9, X, Y, Z * -1));
     }
 }
 
@@ -213,7 +213,7 @@ public class LandingTests
 
 public class ContactVolumeTests
 {
-    static readonly ContactVolume035 Box = new ContactVolume035(new V(0, 0, 0), new V(1, 1, 1));
+    static readonly ContactVolume Box = new ContactVolume(new V(0, 0, 0), new V(1, 1, 1));
 
     [Fact]
     public void BoxOverlapRejectsOnlyPairsBeyondOneFace()
@@ -232,8 +232,8 @@ public class ContactVolumeTests
         Assert.False(Box.Segment(new V(-1, 0.5f, 0.5f), new V(0.5f, 2, 0.5f)));
         Assert.False(Box.Segment(new V(-2, 0.5f, 0.5f), new V(-0.1f, 0.5f, 0.5f)));
         Assert.True(Box.Segment(new V(0.2f, 0.2f, 0.2f), new V(0.3f, 0.3f, 0.3f)));
-        Assert.True(ContactVolume035.PositiveBarrierDepth(new V(0, 0.01f, 0), new V(), new V(0, 1, 0), 0.02f));
-        Assert.False(ContactVolume035.PositiveBarrierDepth(new V(0, 0.03f, 0), new V(), new V(0, 1, 0), 0.02f));
+        Assert.True(ContactVolume.PositiveBarrierDepth(new V(0, 0.01f, 0), new V(), new V(0, 1, 0), 0.02f));
+        Assert.False(ContactVolume.PositiveBarrierDepth(new V(0, 0.03f, 0), new V(), new V(0, 1, 0), 0.02f));
     }
 }
 
@@ -244,23 +244,23 @@ public class RealChuteBindingTests
     {
         var part = new GameObject("binding").AddComponent<Part>();
         Assert.Equal("native RealChute module not found",
-            Assert.Throws<InvalidOperationException>(() => new RealChute039.Binding(part.AddModule<ModuleParachute>())).Message);
+            Assert.Throws<InvalidOperationException>(() => new RealChuteReader.Binding(part.AddModule<ModuleParachute>())).Message);
         Assert.Equal("RealChute API field currentArea is not supported",
-            Assert.Throws<InvalidOperationException>(() => new RealChute039.Binding(part.AddModule<RealChute.RealChuteModule>())).Message);
+            Assert.Throws<InvalidOperationException>(() => new RealChuteReader.Binding(part.AddModule<RealChute.RealChuteModule>())).Message);
         UnityEngine.Object.Destroy(part.gameObject);
     }
 
     [Fact]
     public void SamplesRefuseBadCountsSizesAndAreas()
     {
-        Assert.Throws<InvalidOperationException>(() => new RealChute039.Sample(RealChute039.Phase.Full, 1, 10, 2, 7, "Nylon", "c", 0));
-        Assert.Throws<InvalidOperationException>(() => new RealChute039.Sample(RealChute039.Phase.Full, 1, 0.4f, 0.2f, 1, "Nylon", "c", 0));
-        Assert.Throws<InvalidOperationException>(() => new RealChute039.Sample(RealChute039.Phase.Full, double.NaN, 10, 2, 1, "Nylon", "c", 0));
-        var triple = new RealChute039.Sample(RealChute039.Phase.Stowed, 0, 12, 2, 1, "kevlar", "RC_triple_canopy", 0);
+        Assert.Throws<InvalidOperationException>(() => new RealChuteReader.Sample(RealChuteReader.Phase.Full, 1, 10, 2, 7, "Nylon", "c", 0));
+        Assert.Throws<InvalidOperationException>(() => new RealChuteReader.Sample(RealChuteReader.Phase.Full, 1, 0.4f, 0.2f, 1, "Nylon", "c", 0));
+        Assert.Throws<InvalidOperationException>(() => new RealChuteReader.Sample(RealChuteReader.Phase.Full, double.NaN, 10, 2, 1, "Nylon", "c", 0));
+        var triple = new RealChuteReader.Sample(RealChuteReader.Phase.Stowed, 0, 12, 2, 1, "kevlar", "RC_triple_canopy", 0);
         Assert.Equal(3, triple.Count);
         Assert.True(triple.Drogue);
-        Assert.Equal(0.5f, new RealChute039.Sample(triple, RealChute039.Phase.Full, Math.PI * 36 / 4, 1).Fill, 4);
-        Assert.Throws<InvalidOperationException>(() => new RealChute039.Sample(triple, RealChute039.Phase.Full, -1, 1));
+        Assert.Equal(0.5f, new RealChuteReader.Sample(triple, RealChuteReader.Phase.Full, Math.PI * 36 / 4, 1).Fill, 4);
+        Assert.Throws<InvalidOperationException>(() => new RealChuteReader.Sample(triple, RealChuteReader.Phase.Full, -1, 1));
     }
 }
 

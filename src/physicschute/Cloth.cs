@@ -8,7 +8,7 @@
  * they stay frozen, so the restore methods must call Shape and then copy target into P.
  */
 using System;
-namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose038 {
+namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose {
     /// <summary>
     /// Canopy node row*S+column has row 0 as the small apex ring and row R-1 as the skirt. Cord
     /// nodes follow at N+rope*Interior+j, so Count is 480+24*7=648.
@@ -38,7 +38,7 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose038
     /// A negative value means no override; a value of 0 or more replaces the full-or-reef fill
     /// target in Advance.
     /// </summary>
-    internal float ExternalFill039 = -1f;
+    internal float ExternalFill = -1f;
     readonly float[] uRing=new float[R],profileRing=new float[R],crownRing=new float[R],payoutRatio=new float[Interior];
     readonly int[] neighbourNext=new int[Count],neighbourPrev=new int[Count],rowStart=new int[R];
     readonly V[] localFlowBySector=new V[S];
@@ -48,9 +48,9 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose038
     /// <summary>
     /// Recomputed by every Shape call from the current payout; CableLink and SolveCable read them.
     /// </summary>
-    ContactEnvelope037 envelope; float cableMin,cableMinSquared,cableMaxSquared,maximumReach;
+    ContactEnvelope envelope; float cableMin,cableMinSquared,cableMaxSquared,maximumReach;
     V right;
-    readonly SectorFlow038 sectors; bool materialLocked;
+    readonly SectorFlow sectors; bool materialLocked;
     /// <summary>
     /// slackAge grows toward 1 only while Lines is at full payout and drops to 0 whenever it is
     /// not.
@@ -60,7 +60,7 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose038
     /// <summary>
     /// The setter stores the value unclamped; Advance clamps relaxed on its next update.
     /// </summary>
-    V[] ILandedPose038.Velocities=>velocity; float ILandedPose038.Settled{set{relaxed=value;}}
+    V[] ILandedPose.Velocities=>velocity; float ILandedPose.Settled{set{relaxed=value;}}
     V[] IChutePhysics.P=>P;V[] IChutePhysics.Prev=>Prev;float IChutePhysics.Radius=>Radius;float IChutePhysics.Reef=>Reef;float[] IChutePhysics.Shade=>Shade;
     V IChutePhysics.Axis=>Axis;V IChutePhysics.EjectionAxis{get=>EjectionAxis;set=>EjectionAxis=value;}V IChutePhysics.MountSide{get=>MountSide;set=>MountSide=value;}
     float IChutePhysics.Area=>Area;float IChutePhysics.Fill=>Fill;float IChutePhysics.Lines=>Lines;float IChutePhysics.EjectAge=>EjectAge;
@@ -140,7 +140,7 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose038
         EjectAge=Lines>0||Fill>0?EjectTime:0; slackAge=Lines>=.999f&&Fill>.0001f?1:0;
         releaseAge=slackAge>0?3:0; lidAge=Lines>0?3:0;phase=(seed%1009u)*.0062f;
         PaidMaterialFill=Fill;
-        sectors=new SectorFlow038(phase,Fill,false,seed,Radius);
+        sectors=new SectorFlow(phase,Fill,false,seed,Radius);
         // bulge makes five lobes around the ring, shifted by the seed phase.
         for(int i=0;i<S;i++){double a=2*Math.PI*i/S;cosine[i]=(float)Math.Cos(a);sine[i]=(float)Math.Sin(a);bulge[i]=(float)Math.Sin(5*a+phase);}
         // profile is .22 at the apex and skirt and 1 at q=.5; crown falls from 1 at the apex to 0
@@ -359,7 +359,7 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose038
         if(LidReleased)lidAge=Math.Min(5,lidAge+dt);
         slackAge=Lines>=.999f?Math.Min(1,slackAge+dt):0;if(TiesReleased)releaseAge=Math.Min(5,releaseAge+dt);
         // Fill begins ramping .12 s after full payout, over the next .6 s, scaled by localSupport.
-        float requestedFill=landed?0:(ExternalFill039>=0?ExternalFill039:(full?1:Reef))*Smooth((slackAge-.12f)/.6f)*localSupport;
+        float requestedFill=landed?0:(ExternalFill>=0?ExternalFill:(full?1:Reef))*Smooth((slackAge-.12f)/.6f)*localSupport;
         // Opening speeds up with pressure and is 2.5 times faster toward a reefed target; closing
         // uses a fixed rate.
         float fillRate=requestedFill>Fill?(.42f+1.4f*pressure)*(full?1:2.5f)*sectors.OpeningRate:(landed?2.8f:1.84f);
@@ -381,7 +381,7 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose038
         Shape(false,payoutMounted,deployedShape);
         // Rate of the pull toward target for canopy nodes: stiff while packed, none once landed.
         float equilibrium=landed?0:(IsPacked?310:(23+182*pressure)*localSupport*(1-Smooth(relaxed)));
-        if(landed)SettlingFlow038.Sample(rawFlow,gravity,density,relaxed,right,Axis,cosine,sine,drift);
+        if(landed)SettlingFlow.Sample(rawFlow,gravity,density,relaxed,right,Axis,cosine,sine,drift);
         // Decay factors for Integrate; canopy nodes use pulling and cord nodes use follow.
         float pulling=(float)Math.Exp(-dt*(3.4f+5.5f*pressure-.9f*relaxed)),
               follow=(float)Math.Exp(-dt*(2.2f+1.2f*pressure+1.8f*relaxed));
@@ -426,13 +426,13 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose038
             }
             float rate=i<N?pulling:follow;
             ref V currentPosition=ref P[i];ref V currentVelocity=ref velocity[i];
-            SolverKernels038.Integrate(ref currentPosition,ref currentVelocity,ref integrationTrend,rate,dt,Radius*12);
+            SolverKernels.Integrate(ref currentPosition,ref currentVelocity,ref integrationTrend,rate,dt,Radius*12);
         }
         // Packed nodes only follow targets; constraints start once unpacked, with two extra cord
         // passes near full payout.
         if(!IsPacked){for(int pass=0;pass<4;pass++)Solve(pass);if(materialLocked&&relaxed>.06f)KeepPanelArea();
             if(Lines>.936f){SolveCable(4);SolveCable(5);}}
-        SolverKernels038.UpdateSpeeds(P,old,velocity,1/dt,Radius*12);
+        SolverKernels.UpdateSpeeds(P,old,velocity,1/dt,Radius*12);
     }
     /// <summary>
     /// Sums cross products of consecutive skirt nodes, a vector area of the skirt ring, and
@@ -455,7 +455,7 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose038
             Advance(dt/substeps,flow,density,gravity,full,landed);
             // After one rejection, contact is skipped for the rest of this Step's substeps.
             if(contact!=null&&PayloadVisible&&!forceRestStateRetry){
-                if(envelope==null)envelope=new ContactEnvelope037();
+                if(envelope==null)envelope=new ContactEnvelope();
                 envelope.Snapshot(P,velocity);
                 bool accepted=false;
                 if(transaction!=null)transaction.BeginValidatedSubstep();

@@ -5,7 +5,7 @@
  */
 using UnityEngine;
 namespace physicschute{
- internal struct ContactVolume035{public readonly V Min,Max;internal ContactVolume035(V min,V max){Min=min;Max=max;}
+ internal struct ContactVolume{public readonly V Min,Max;internal ContactVolume(V min,V max){Min=min;Max=max;}
   internal bool Contains(V p){return p.x>=Min.x&&p.x<=Max.x&&p.y>=Min.y&&p.y<=Max.y&&p.z>=Min.z&&p.z<=Max.z;}
   /// <summary>
   /// Returns false only when both points lie beyond the same face. For example, a.x=-1 and b.x=-2

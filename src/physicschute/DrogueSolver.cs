@@ -11,7 +11,7 @@ using System;
 
 namespace physicschute
 {
-    internal sealed class DrogueSolver : IChutePhysics, ILandedPose038
+    internal sealed class DrogueSolver : IChutePhysics, ILandedPose
     {
         /// <summary>
         /// K = N + C·J (480 + 168). Canopy nodes fill indices 0..N-1 ring by ring as ring·S + s,
@@ -36,15 +36,15 @@ namespace physicschute
         /// q smooths 0.5·density·flow.Sq. haveQ makes the first sample seed q directly. segment is
         /// each cord segment's rest length, set to depth/(J+1).
         /// </summary>
-        readonly SectorFlow038 sectors; V frame, axis; float q, inflationTimer, clock, openTime, segment, housingAge; bool haveQ;
-        ContactEnvelope037 envelope;
+        readonly SectorFlow sectors; V frame, axis; float q, inflationTimer, clock, openTime, segment, housingAge; bool haveQ;
+        ContactEnvelope envelope;
         /// <summary>
         /// A negative value means unset; a value of 0 or more replaces full/Reef as the requested
         /// fill in Advance.
         /// </summary>
-        internal float ExternalFill039 = -1f;
-        V[] ILandedPose038.Velocities { get { return v; } }
-        float ILandedPose038.Settled { set { Relaxed = value; } }
+        internal float ExternalFill = -1f;
+        V[] ILandedPose.Velocities { get { return v; } }
+        float ILandedPose.Settled { set { Relaxed = value; } }
         public V[] P { get { return p; } } public V[] Prev { get { return prev; } } public float[] Shade { get { return shade; } }
         public float Radius { get; private set; } public float Reef { get; private set; } public V Axis { get { return axis; } }
         public V EjectionAxis { get; set; } public V MountSide { get; set; }
@@ -87,7 +87,7 @@ namespace physicschute
             axis = launchAxis.Unit(Up); EjectionAxis = axis; frame = V.Cross(axis, Math.Abs(axis.y) < 0.8f ? Up : Z).Unit(X);
             // phase spans 0 to 996·0.006302 ≈ 6.28.
             MountSide = frame; phase = (seed % 997u) * 0.006302f;
-            sectors = new SectorFlow038(phase, Fill, true, seed, Radius);
+            sectors = new SectorFlow(phase, Fill, true, seed, Radius);
             for (int s = 0; s < S; s++) { double a = 2.0 * Math.PI * s / S; cs[s] = (float)Math.Cos(a); sn[s] = (float)Math.Sin(a); }
             // Positions start on the target shape with prev equal to them, and Area is measured
             // from that pose.
@@ -282,7 +282,7 @@ namespace physicschute
             // The target fill is the override, 1 or Reef, scaled by opening and by a ramp on
             // inflationTimer from 0.12 to 0.6 s; it is 0 when landed.
             float requested = landed ? 0f :
-                (ExternalFill039 >= 0f ? ExternalFill039 : full ? 1f : Reef) *
+                (ExternalFill >= 0f ? ExternalFill : full ? 1f : Reef) *
                 opening * Ramp((inflationTimer - 0.12f) / 0.48f);
             // Fill eases exponentially. Opening is faster when reefed (3.8) than full (1.65),
             // scaled by aero and the sector rate; closing runs at 2.8 landed and 1.65 airborne.
@@ -315,7 +315,7 @@ namespace physicschute
             // The pull toward target is 358 when packed, otherwise 220·aero, scaled by opening and
             // fading as Relaxed rises; it is 0 when landed.
             float stiffness = landed ? 0f : (IsPacked ? 358f : 220f * aero) * opening * (1f - Ramp(Relaxed));
-            if (landed) SettlingFlow038.Sample(flow, gravity, density, Relaxed, frame, axis, cs, sn, drift);
+            if (landed) SettlingFlow.Sample(flow, gravity, density, Relaxed, frame, axis, cs, sn, drift);
             float velocityDecay = Decay(dt * (landed ? 3.7f : 6.9f + 3f * aero));
             float maximum = Math.Max(3f, Radius * 8f);
             V down = gravity.Unit(Up * -1f);
@@ -348,7 +348,7 @@ namespace physicschute
                         }
                     }
                 }
-                SolverKernels038.Integrate(ref p[n], ref v[n], ref a, velocityDecay, dt, maximum);
+                SolverKernels.Integrate(ref p[n], ref v[n], ref a, velocityDecay, dt, maximum);
             }
             if (!IsPacked)
             {
@@ -357,7 +357,7 @@ namespace physicschute
                 for (int pass = 0; pass < 4; pass++) { Textile(pass, landed); Bridle(pass); }
                 if (Lines >= 0.96f) { Bridle(4); Bridle(5); }
             }
-            SolverKernels038.UpdateSpeeds(p, old, v, 1f / dt, maximum);
+            SolverKernels.UpdateSpeeds(p, old, v, 1f / dt, maximum);
         }
         float Projected()
         {
@@ -386,7 +386,7 @@ namespace physicschute
                 // after any rejected substep.
                 if (contact != null && PayloadVisible && !budgetLost)
                 {
-                    if (envelope == null) envelope = new ContactEnvelope037(); envelope.Snapshot(p, v); bool accepted = false;
+                    if (envelope == null) envelope = new ContactEnvelope(); envelope.Snapshot(p, v); bool accepted = false;
                     if (transaction != null) transaction.BeginValidatedSubstep();
                     try
                     {

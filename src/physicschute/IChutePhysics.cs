@@ -5,7 +5,7 @@
 namespace physicschute {
 internal interface IChutePhysics {
 /// <summary>
-/// SavedGround038 copies 648 points into P and Prev, so both need at least that length.
+/// SavedGround copies 648 points into P and Prev, so both need at least that length.
 /// </summary>
 V[] P { get; }
 V[] Prev { get; }
@@ -54,10 +54,10 @@ internal interface ICableContact:IContact {
 void ResolveSpan(int span, int a, int b, V oldA, V oldB, ref V pA, ref V pB, ref V vA, ref V vB);
 }
 /// <summary>
-/// Solvers passed to SavedGround038 must also implement this, because it casts to this interface
+/// Solvers passed to SavedGround must also implement this, because it casts to this interface
 /// without checking.
 /// </summary>
-internal interface ILandedPose038 {
+internal interface ILandedPose {
 V[] Velocities { get; }
 float Settled { set; }
 }

@@ -1,7 +1,7 @@
 /*
- * V is a small float vector. SectorFlow038 keeps state for 48 canopy edge sectors: each step, lag
+ * V is a small float vector. SectorFlow keeps state for 48 canopy edge sectors: each step, lag
  * eases towards fill, cross-flow eases towards a target set by inflow direction and neighbour
- * shadow, and Edge combines them into a clamped offset scaled by support. SolverKernels038 derives
+ * shadow, and Edge combines them into a clamped offset scaled by support. SolverKernels derives
  * speeds from position changes and integrates with damping, clamping magnitude to cap in both.
  */
 using System;
@@ -22,13 +22,13 @@ public float Sq{get{return x*x+y*y+z*z;}} public float Len{get{return (float)Mat
 public V Unit(V fallback){float l=Len;return l>1e-6f?this*(1/l):fallback;}
 public V Limit(float l){float s=Sq;return s>l*l?this*(l/Len):this;}
 }
-sealed class SectorFlow038 {
+sealed class SectorFlow {
 const int S=48;
 readonly float rate;
 internal readonly float OpeningRate;
 readonly float[] response=new float[S],lag=new float[S],cross=new float[S];
 internal readonly float[] Edge=new float[S];
-internal SectorFlow038(float phase,float initial,bool drogue,uint seed,float radius){
+internal SectorFlow(float phase,float initial,bool drogue,uint seed,float radius){
 // Knuth multiplicative hash; the top 16 bits map random into 0.96..1.04.
 uint spread=seed*2654435761u;
 float random=0.96f+0.08f*((spread>>16)/65535f);
@@ -61,7 +61,7 @@ Edge[i]=support*Math.Max(-0.30f,Math.Min(0.13f,cross[i]*fill-0.92f*deficit));
 }
 }
 }
-static class SolverKernels038 {
+static class SolverKernels {
 internal static void UpdateSpeeds(V[] p,V[] old,V[] v,float inverseDt,float cap){
 float cap2=cap*cap;
 // Velocity is the position change times inverseDt, scaled down to length cap when faster.

@@ -9,7 +9,7 @@ using System;
 using UnityEngine;
 
 namespace physicschute {
-    internal static class WindSlip038 {
+    internal static class WindSlip {
         /// <summary>
         /// The horizontal wind component, scaled by how far the relative flow
         /// agrees with it.  Still air contributes nothing.

@@ -155,7 +155,7 @@ if(count==candidates.Length)Array.Resize(ref candidates,candidates.Length*2);var
 bool convex=c is BoxCollider||c is SphereCollider||c is CapsuleCollider||(mesh&&mesh.convex);
 // The pose is captured here and passed to ComputePenetration, so later tests use the collider pose
 // as it was at Prepare.
-candidates[count]=new Candidate{Collider=c,Body=body,Bounds=b,Volume=new ContactVolume035(Convert3.V3(b.min),Convert3.V3(b.max)),Position=t.position,Rotation=t.rotation,Shared=SharesFrame(c,body),Socket=mountHull.Contains(c),Convex=convex};
+candidates[count]=new Candidate{Collider=c,Body=body,Bounds=b,Volume=new ContactVolume(Convert3.V3(b.min),Convert3.V3(b.max)),Position=t.position,Rotation=t.rotation,Shared=SharesFrame(c,body),Socket=mountHull.Contains(c),Convex=convex};
 if(isHull)activeHull.Add(c);if(fluid.Intersects(b))panelHull.Add(count);count++;}
 public void SetStepTravel(V travel){stepTravel=Convert3.U(travel);}
 /// <summary>
@@ -177,7 +177,7 @@ for(int i=0;i<count;i++){ref Candidate c=ref candidates[i];if(!c.Volume.BoxOverl
 // A swept hit is used only when it leaves positive barrier depth. The point is then placed one
 // skin off the surface.
 RaycastHit h;if(Sweep(ref c,From,w,skin,out h)&&
-ContactVolume035.PositiveBarrierDepth(Convert3.V3(w),Convert3.V3(h.point),Convert3.V3(h.normal),skin)){n=h.normal;q=h.point+n*skin;}else{
+ContactVolume.PositiveBarrierDepth(Convert3.V3(w),Convert3.V3(h.point),Convert3.V3(h.normal),skin)){n=h.normal;q=h.point+n*skin;}else{
 if(!TryPenetration(ref c,w,skin,out n,out q))continue;}
 // The socket test is repeated at the corrected point, because the push-out may move a rope node
 // into the anchor clearance.
@@ -199,7 +199,7 @@ bool InSocket(ref Candidate c,Vector3 p){return c.Socket&&(p-origin).sqrMagnitud
         /// </summary>
         public void ResolveSpan(int span,int a,int b,V oldA,V oldB,ref V pA,ref V pB,ref V vA,ref V vB){if(count==0||b<0)return;Vector3 oa=origin+Convert3.U(oldA),ob=origin+Convert3.U(oldB),a0=origin+Convert3.U(pA),b0=origin+Convert3.U(pB);
 Vector3 va=Convert3.U(vA),vb=Convert3.U(vB);bool changed=false;Vector3 oldLo=Vector3.Min(a0,b0),oldHi=Vector3.Max(a0,b0);
-SweepBounds038 disp=new SweepBounds038(),stat=new SweepBounds038();
+SweepBounds disp=new SweepBounds(),stat=new SweepBounds();
 // Each kind of swept box is built lazily, once per candidate loop, and is marked invalid after a
 // correction moves the ends.
 for(int ci=0;ci<count;ci++){ref Candidate c=ref candidates[ci];Vector3 A,B;if(c.Shared){if(!disp.Valid)disp.ForCable(oa,ob,stepTravel,oldLo,oldHi);if(!c.Volume.Intersects(disp.Low,disp.High))continue;A=disp.A;B=disp.B;}else{if(!stat.Valid)stat.ForCable(oa,ob,Vector3.zero,oldLo,oldHi);if(!c.Volume.Intersects(stat.Low,stat.High))continue;A=stat.A;B=stat.B;}
@@ -326,7 +326,7 @@ Array.Copy(vertices,visualStart,clothCount);float hardSeparation=.08f+4*skin,loc
 for(int i=1;i<clothCount;i++){Vector3 v=vertices[i]+anchor;packetLo=Vector3.Min(packetLo,v);packetHi=Vector3.Max(packetHi,v);}
 // The Candidate is copied, so the refreshed bounds and pose go into visualHull without changing
 // the candidates array.
-visualHull.Clear();for(int axis=0;axis<panelHull.Count;axis++){Candidate c=candidates[panelHull[axis]];Spend(2);if(!Usable(c.Collider))continue;var b=c.Collider.bounds;b.Expand(2*skin+.0004f);c.Volume=new ContactVolume035(Convert3.V3(b.min),Convert3.V3(b.max));c.Bounds=b;var t=c.Collider.transform;c.Position=t.position;c.Rotation=t.rotation;visualHull.Add(c);}
+visualHull.Clear();for(int axis=0;axis<panelHull.Count;axis++){Candidate c=candidates[panelHull[axis]];Spend(2);if(!Usable(c.Collider))continue;var b=c.Collider.bounds;b.Expand(2*skin+.0004f);c.Volume=new ContactVolume(Convert3.V3(b.min),Convert3.V3(b.max));c.Bounds=b;var t=c.Collider.transform;c.Position=t.position;c.Rotation=t.rotation;visualHull.Add(c);}
 for(int axis=0;axis<visualHull.Count;axis++){Candidate c=visualHull[axis];if(!c.Volume.Intersects(Convert3.V3(packetLo),Convert3.V3(packetHi)))continue;
 for(int i=0;i<clothCount;i++){Vector3 w=anchor+vertices[i];
         if(TryPenetration(ref c,w,skin,out Vector3 normal,out Vector3 q)){Vector3 candidate=q-anchor;if((candidate-visualStart[i]).sqrMagnitude<=locality){vertices[i]=candidate;packetLo=Vector3.Min(packetLo,q);packetHi=Vector3.Max(packetHi,q);}}}}}
@@ -334,7 +334,7 @@ for(int i=0;i<clothCount;i++){Vector3 w=anchor+vertices[i];
 /// True when all three current and all three shifted old coordinates lie on the same side of the
 /// slab, so no motion between them can cross it.
 /// </summary>
-static bool MissSlab038(float a,float b,float c,float da,float db,float dc,float delta,float lo,float hi)
+static bool MissSlab(float a,float b,float c,float da,float db,float dc,float delta,float lo,float hi)
 {if(a<lo&&b<lo&&c<lo)return da+delta<lo&&db+delta<lo&&dc+delta<lo;
 if(a>hi&&b>hi&&c>hi)return da+delta>hi&&db+delta>hi&&dc+delta>hi;return false;}
 /// <summary>
@@ -344,11 +344,11 @@ void Panel(V[]p,V[]old,V[]v,Vector3 travel,int a,int b,int c){Vector3 x=origin+C
 // With a single candidate, a cheap slab test on each axis can reject the triangle before any sweep
 // bounds are built.
 if(panelHull.Count==1){ref Candidate one=ref candidates[panelHull[0]];Vector3 fixedOffset=ContactTravel(one.Shared,travel);
-V mn=one.Volume.Min,mx=one.Volume.Max;if(MissSlab038(x.x,y.x,z.x,ox.x,oy.x,oz.x,fixedOffset.x,mn.x,mx.x)||
-MissSlab038(x.y,y.y,z.y,ox.y,oy.y,oz.y,fixedOffset.y,mn.y,mx.y)||MissSlab038(x.z,y.z,z.z,ox.z,oy.z,oz.z,fixedOffset.z,mn.z,mx.z))return;}
+V mn=one.Volume.Min,mx=one.Volume.Max;if(MissSlab(x.x,y.x,z.x,ox.x,oy.x,oz.x,fixedOffset.x,mn.x,mx.x)||
+MissSlab(x.y,y.y,z.y,ox.y,oy.y,oz.y,fixedOffset.y,mn.y,mx.y)||MissSlab(x.z,y.z,z.z,ox.z,oy.z,oz.z,fixedOffset.z,mn.z,mx.z))return;}
 Vector3 oldLo=Vector3.Min(Vector3.Min(ox,oy),oz),oldHi=Vector3.Max(Vector3.Max(ox,oy),oz),
 newLo=Vector3.Min(Vector3.Min(x,y),z),newHi=Vector3.Max(Vector3.Max(x,y),z);
-SweepBounds038 disp=new SweepBounds038(),stat=new SweepBounds038();
+SweepBounds disp=new SweepBounds(),stat=new SweepBounds();
 for(int axis=0;axis<panelHull.Count;axis++){ref Candidate solid=ref candidates[panelHull[axis]];
         Vector3 travelOffset=ContactTravel(solid.Shared,travel);
         if(solid.Shared){if(!disp.Valid)disp.ForPanel(oldLo,oldHi,travelOffset,newLo,newHi);
@@ -361,7 +361,7 @@ for(int probe=0;probe<4;probe++){float a1=PanelProbes[probe,0],a2=PanelProbes[pr
 Vector3 oldP=ox*a1+oy*a2+oz*a3+travelOffset,p0=x*a1+y*a2+z*a3;
 if(!solid.Volume.BoxOverlap(Convert3.V3(oldP),Convert3.V3(p0)))continue;
         RaycastHit h;Vector3 normal,point;
-        if(Sweep(ref solid,oldP,p0,skin,out h)&&ContactVolume035.PositiveBarrierDepth(Convert3.V3(p0),Convert3.V3(h.point),Convert3.V3(h.normal),skin))
+        if(Sweep(ref solid,oldP,p0,skin,out h)&&ContactVolume.PositiveBarrierDepth(Convert3.V3(p0),Convert3.V3(h.point),Convert3.V3(h.normal),skin))
         {normal=h.normal;point=h.point+normal*skin;}else if(!TryPenetration(ref solid,p0,skin,out normal,out point))continue;
         float depth=Vector3.Dot(point-p0,normal);
 if(depth>best){best=depth;bn=normal;bw=point;ba=a1;bb=a2;bc=a3;}}
@@ -376,14 +376,14 @@ disp.Valid=stat.Valid=false;Vector3 otherSpeed=ownerSpeed-(solid.Body?solid.Body
         /// Swept box for one candidate loop. ForCable also stores the shifted segment ends used as
         /// sweep starts.
         /// </summary>
-        struct SweepBounds038{internal bool Valid;internal V Low,High;internal Vector3 A,B;internal void ForCable(Vector3 a,Vector3 b,Vector3 delta,Vector3 lo,Vector3 hi)
+        struct SweepBounds{internal bool Valid;internal V Low,High;internal Vector3 A,B;internal void ForCable(Vector3 a,Vector3 b,Vector3 delta,Vector3 lo,Vector3 hi)
 {A=a+delta;B=b+delta;Low=Convert3.V3(Vector3.Min(lo,Vector3.Min(A,B)));High=Convert3.V3(Vector3.Max(hi,Vector3.Max(A,B)));Valid=true;}
 internal void ForPanel(Vector3 a,Vector3 b,Vector3 delta,Vector3 lo,Vector3 hi){Low=Convert3.V3(Vector3.Min(lo,a+delta));High=Convert3.V3(Vector3.Max(hi,b+delta));Valid=true;}}
 /// <summary>
 /// Snapshot of one collider for this step, with padded bounds, pose, body, and shared, socket and
 /// convex flags.
 /// </summary>
-struct Candidate{internal Collider Collider;internal Rigidbody Body;internal Bounds Bounds;internal ContactVolume035 Volume;
+struct Candidate{internal Collider Collider;internal Rigidbody Body;internal Bounds Bounds;internal ContactVolume Volume;
 internal Vector3 Position;internal Quaternion Rotation;internal bool Shared,Socket,Convex;}
 struct DeferredImpulse{internal Rigidbody Body;internal Vector3 Point,Impulse;}
 struct TentativeImpulse{internal DeferredImpulse Impulse;internal float PreviouslyUsed,Spent;}

@@ -3,8 +3,8 @@
  * reach that pushes points out to a skin and damps their tangential velocity. Sea and
  * ConfirmedFallback build water and near-ground planes placed below the origin along up, and
  * return a default plane with zero reach, which never applies, when their conditions fail. Static
- * helpers flag frame rebasing and drop implausible deltas. SettlingFlow038 spreads a wind load
- * over 48 rim directions, and ContactEnvelope037 snapshots 648 node states before a step and
+ * helpers flag frame rebasing and drop implausible deltas. SettlingFlow spreads a wind load
+ * over 48 rim directions, and ContactEnvelope snapshots 648 node states before a step and
  * restores them if the result moved too far.
  */
 using System;
@@ -109,7 +109,7 @@ namespace physicschute {
         }
     }
 
-    internal static class SettlingFlow038 {
+    internal static class SettlingFlow {
         internal static void Sample(V wind, V gravity, float density, float relaxation,
                 V frame, V axis, float[] cs, float[] sn, V[] output) {
             V load = (gravity * -1f).Unit(axis);
@@ -137,7 +137,7 @@ namespace physicschute {
         }
     }
 
-    internal sealed class ContactEnvelope037 {
+    internal sealed class ContactEnvelope {
         readonly V[] before = new V[648], speed = new V[648];
         /// <summary>
         /// Must run before Accept, which compares against these copies and restores them. Both

@@ -7,7 +7,7 @@
  */
 using System;
 namespace physicschute {
-internal static class SavedGround038 {
+internal static class SavedGround {
 private const int Header = 21;
 /// <summary>
 /// The 21 header bytes plus six 16-bit components per point come to 7797 bytes.
@@ -54,7 +54,7 @@ return x*(Get16(b,ref at)*unit)+y*(Get16(b,ref at)*unit)+z*(Get16(b,ref at)*unit
 }
 internal static string Write(IChutePhysics c, uint id, V x, V y, V z, bool allowPartial=false) {
 if(c==null||!allowPartial&&c.Lines<.999f||!(c.Relaxed>0)||!(c.Relaxed<=1)||!Basis(x,y,z)) return null;
-V[] p=c.P, v=((ILandedPose038)c).Velocities;
+V[] p=c.P, v=((ILandedPose)c).Velocities;
 byte[] b=new byte[Bytes];
 Put32(b,4,0x38335741U);
 Put32(b,8,id);
@@ -92,7 +92,7 @@ p[i]=Expand(b,ref at,extent/Scale,x,y,z);
 v[i]=Expand(b,ref at,speed/Scale,x,y,z);
 if(!(p[i].Sq<extent*extent)||!(v[i].Sq<speed*speed)) return false;
 }
-ILandedPose038 l=(ILandedPose038)c;
+ILandedPose l=(ILandedPose)c;
 // Copying happens only after every point has passed, and P and Prev both receive the decoded
 // positions.
 Array.Copy(p,c.P,p.Length);

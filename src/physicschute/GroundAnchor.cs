@@ -1,6 +1,6 @@
 /*
- * Keeps landing state that outlasts one physics step and resolves landing height. GroundSleep039
- * counts ground time up to 30 s. GroundAnchor039 stores a point as latitude, longitude and
+ * Keeps landing state that outlasts one physics step and resolves landing height. GroundSleep
+ * counts ground time up to 30 s. GroundAnchor stores a point as latitude, longitude and
  * altitude on one celestial body, turns it back into a world position plus the body's rotation
  * since capture, and saves or loads it as a pipe-separated text record. LandingAltitude arbitrates
  * between radar and sea-minus-terrain heights, and LineCoverage widens thin line radii toward
@@ -11,7 +11,7 @@ using System.Globalization;
 using UnityEngine;
 
 namespace physicschute {
-    internal struct GroundSleep039 {
+    internal struct GroundSleep {
         internal const float Duration = 30f;
         double elapsed;
         public float Elapsed { get { return (float)elapsed; } }
@@ -31,7 +31,7 @@ namespace physicschute {
         public void Reset() { elapsed = 0; }
     }
 
-    internal sealed class GroundAnchor039 {
+    internal sealed class GroundAnchor {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         CelestialBody referenceBody;
         double lat, lon, asl;

@@ -12,7 +12,7 @@ using System.Reflection;
 using UnityEngine;
 
 namespace physicschute {
-    internal static class RealChute039 {
+    internal static class RealChuteReader {
         internal const int MaxRecords = 8;
         internal const int MaxCluster = 6;
         internal const int MaxCanopies = 10;
