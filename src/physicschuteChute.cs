@@ -106,7 +106,7 @@ public sealed class physicschuteChute : PartModule
     Vector3 previousVelocity;
     Vector3 hardwareGravity;
     Rigidbody previousBody;
-    physicschute.GroundPlane ground;
+    GroundPlane ground;
     /// <summary>
     /// Canopy attachment point in part-local space; every anchor is derived from it through the
     /// part transform.
@@ -285,10 +285,10 @@ public sealed class physicschuteChute : PartModule
 
     void Begin(Vector3 flow) {
         Transform canopy = part.FindModelTransform(stock.canopyName);
-        Transform temporal = string.IsNullOrEmpty(stock.capName) ? null : part.FindModelTransform(stock.capName);
+        Transform cover = string.IsNullOrEmpty(stock.capName) ? null : part.FindModelTransform(stock.capName);
         // The canopy renderers are hidden wholesale, so the canopy must not be the part root and
         // the cap must not be the canopy or sit under it, or they would vanish too.
-        if (!canopy || canopy == part.transform || (temporal && (temporal == canopy || temporal.IsChildOf(canopy))))
+        if (!canopy || canopy == part.transform || (cover && (cover == canopy || cover.IsChildOf(canopy))))
             throw new InvalidOperationException("stock canopy has no safely isolated renderer hierarchy");
         hidden = canopy.GetComponentsInChildren<Renderer>(true);
         if (hidden.Length == 0) throw new InvalidOperationException("stock canopy renderer not found");
@@ -346,9 +346,8 @@ public sealed class physicschuteChute : PartModule
                 (last==ModuleParachute.deploymentStates.DEPLOYED ?
                  1f : reefRadius*reefRadius) : 0f);
         } else {
-            Cloth major=new Cloth(r, reefRadius, part.flightID, Convert3.V3(dir),
+            cloth = new Cloth(r, reefRadius, part.flightID, Convert3.V3(dir),
                 startExtension, startInflation);
-            cloth = major;
         }
         // The ejection axis points from the part origin to the canopy when that offset is over
         // about 7 cm (squared 0.005), else along the part's up.
@@ -398,7 +397,7 @@ public sealed class physicschuteChute : PartModule
         // survived.
         if (groundSleep.Sleeping) frozenAnchor.Read(vessel.mainBody, storedAnchor);
         contacts = new Contacts();
-        view = new CanopyView(part, housing, temporal);
+        view = new CanopyView(part, housing, cover);
         Debug.Log("[physicschute] started version=0.3.9 " + part.name +
                   "; radius " + r + " m; reef " + reefRadius +
                   (drogueRoute!=null ? "; solver=drogue-038" : "; solver=main-038") +
@@ -429,7 +428,7 @@ public sealed class physicschuteChute : PartModule
         haveWorldAnchor = false;
         contactRejectRun = 0;
         previousBody = null;
-        ground = new physicschute.GroundPlane();
+        ground = new GroundPlane();
         windContinuity.Reset();
         hullSetupLogged = hullPanelLogged = false;
         if (landing) landing.Unregister(this);
@@ -870,9 +869,9 @@ public sealed class physicschuteChute : PartModule
         // area 0.8 gives about 0.068 times the slip vector, capped at 1.2 × mass.
         if (!drogueTick && transfer && isRelaxed && !holdPhysics && densityForPhysics > 0f &&
             wind.sqrMagnitude > 0.01f && aerodynamicWind.sqrMagnitude > 6f) {
-            Vector3 normal = vessel.upAxis;
+            Vector3 up = vessel.upAxis;
             Vector3 slip = Convert3.U(WindSlip.Lateral(Convert3.V3(wind),
-                Convert3.V3(flow), Convert3.V3(normal)));
+                Convert3.V3(flow), Convert3.V3(up)));
             Vector3 force = slip * (0.00014f * densityForPhysics * aerodynamicWind.magnitude *
                                     Mathf.PI * cloth.Radius * cloth.Radius * cloth.Area);
             rb.AddForceAtPosition(Vector3.ClampMagnitude(force, rb.mass * 1.2f), vessel.CoM,

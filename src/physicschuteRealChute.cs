@@ -160,8 +160,8 @@ public sealed class physicschuteRealChute : PartModule
             mountLocal = m.part.transform.InverseTransformPoint(Source.position);
             // Written negated so NaN also fails; the limit is 100 m from the part origin.
             if (!(mountLocal.sqrMagnitude < 1e4f)) throw new InvalidOperationException("unsafe outlet position");
-            string pn = m.part.partInfo == null ? m.part.name : m.part.partInfo.name;
-            if (pn == "parachuteRadial" || pn == "radialDrogue" || pn == "RC_radial")
+            string partName = m.part.partInfo == null ? m.part.name : m.part.partInfo.name;
+            if (partName == "parachuteRadial" || partName == "radialDrogue" || partName == "RC_radial")
             {
                 if (m.part.parent)
                 {
@@ -335,9 +335,9 @@ public sealed class physicschuteRealChute : PartModule
             if (sleep.Sleeping)
             {
                 Vector3 anchor;
-                Quaternion saved_rotation;
+                Quaternion savedRotation;
                 if (!frozenAnchor.Read(m.vessel.mainBody, saved.GetValue(key + "anchor")) ||
-                    !frozenAnchor.TryGet(m.vessel.mainBody, out anchor, out saved_rotation))
+                    !frozenAnchor.TryGet(m.vessel.mainBody, out anchor, out savedRotation))
                     anchor = transform.TransformPoint(mountLocal);
                 Freeze(m, anchor, false);
             }
@@ -352,24 +352,24 @@ public sealed class physicschuteRealChute : PartModule
                 var ground = new string[canopies.Length];
                 var transform = m.part.transform;
                 Vector3 anchor;
-                Quaternion saved_rotation = Quaternion.identity;
+                Quaternion savedRotation = Quaternion.identity;
                 // A frozen mesh is written in the axes of the captured rotation; otherwise the
                 // identity is used.
-                if (meshFrozen && !frozenAnchor.TryGet(m.vessel.mainBody, out anchor, out saved_rotation))
-                    saved_rotation = Quaternion.identity;
-                var inverse_rotation = Quaternion.Inverse(saved_rotation);
+                if (meshFrozen && !frozenAnchor.TryGet(m.vessel.mainBody, out anchor, out savedRotation))
+                    savedRotation = Quaternion.identity;
+                var inverseRotation = Quaternion.Inverse(savedRotation);
                 for (int i = 0; i < canopies.Length; ++i)
                 {
                     ground[i] = SavedGround.Write(canopies[i].Physics, Id(m, i),
-                        Convert3.V3(inverse_rotation * transform.right), Convert3.V3(inverse_rotation * transform.up),
-                        Convert3.V3(inverse_rotation * transform.forward), true);
+                        Convert3.V3(inverseRotation * transform.right), Convert3.V3(inverseRotation * transform.up),
+                        Convert3.V3(inverseRotation * transform.forward), true);
                     // All meshes are written before the node is touched, so an empty result leaves
                     // the node without a partial set.
                     if (string.IsNullOrEmpty(ground[i])) return false;
                 }
                 n.SetValue(key + "time", sleep.Elapsed.ToString("R", Inv), true);
-                string saved_anchor = frozenAnchor.Write();
-                if (meshFrozen && !string.IsNullOrEmpty(saved_anchor)) n.SetValue(key + "anchor", saved_anchor, true);
+                string savedAnchor = frozenAnchor.Write();
+                if (meshFrozen && !string.IsNullOrEmpty(savedAnchor)) n.SetValue(key + "anchor", savedAnchor, true);
                 for (int i = 0; i < canopies.Length; ++i)
                 {
                     string prefix = key + i.ToString(Inv) + ".";
@@ -474,11 +474,11 @@ public sealed class physicschuteRealChute : PartModule
                     Math.Abs(m.vessel.altitude) < 4.8);
             if (m.vessel.LandedOrSplashed && !ground && canopies != null)
             {
-                var measured_ground = m.Surface(anchor, canopies[0].Physics);
-                if (measured_ground.Reach > 0f)
+                var measuredGround = m.Surface(anchor, canopies[0].Physics);
+                if (measuredGround.Reach > 0f)
                 {
-                    float measured_height = measured_ground.Distance(default(V));
-                    ground = measured_height >= -0.45f && measured_height < 4.8f;
+                    float measuredHeight = measuredGround.Distance(default(V));
+                    ground = measuredHeight >= -0.45f && measuredHeight < 4.8f;
                 }
             }
             // Support needs ground plus vertical speed below 3.3 m/s and total speed below 4.2
@@ -565,9 +565,9 @@ public sealed class physicschuteRealChute : PartModule
         {
             foreach (var c in canopies)
             {
-                var finalGround = finalContacts ? c.RenderContacts(m) : null;
+                var visualContacts = finalContacts ? c.RenderContacts(m) : null;
                 c.View.Freeze(c.Physics, anchor,
-                    finalContacts ? c.Ground : new GroundPlane(), finalGround, c.Gravity);
+                    finalContacts ? c.Ground : new GroundPlane(), visualContacts, c.Gravity);
                 c.ReleaseContacts();
             }
             frozenAnchor.Capture(m.vessel.mainBody, anchor);
@@ -643,7 +643,7 @@ public sealed class physicschuteRealChute : PartModule
             bool continuous = track && !restart && !GroundPlane.SceneRebased(Convert3.V3(lastAnchor),
                 Convert3.V3(anchor), Convert3.V3(velocity), dt);
             // Average-velocity displacement: speeds of 10 and 12 m/s over 0.02 s give 0.22 m.
-            V ground_motion = continuous ? GroundPlane.StableDelta(Convert3.V3((lastVelocity + velocity) * (0.5f * dt)), dt)
+            V groundMotion = continuous ? GroundPlane.StableDelta(Convert3.V3((lastVelocity + velocity) * (0.5f * dt)), dt)
                 : new V();
             // Frame acceleration, with dt floored at 0.006 and the result capped at 20 m/s². A
             // change of 0.1 m/s over 0.02 s gives 5 m/s², which is subtracted from gravity.
@@ -671,7 +671,7 @@ public sealed class physicschuteRealChute : PartModule
                     contacts.BeginDrogueTick(PhysicsBudget.Enter(Time.frameCount, Time.fixedTime));
                 }
                 contacts.Prepare(Physics, anchor, rb, dt, false,
-                    Convert3.U(ground_motion), m.part, ground);
+                    Convert3.U(groundMotion), m.part, ground);
             }
             hadContact = wantsContacts && contacts.CandidateCount > 0;
             Physics.MountSide = Convert3.V3(m.part.transform.right);
@@ -679,7 +679,7 @@ public sealed class physicschuteRealChute : PartModule
             else ((Cloth)Physics).ExternalFill = s.Fill;
             int rejectedBeforeStep = Physics.RejectedContactSteps;
             Physics.Step(dt, local, density, Convert3.V3(gravity), s.State != RealChuteReader.Phase.Reefed,
-                hadContact ? contacts : null, ground, Ground, ground_motion);
+                hadContact ? contacts : null, ground, Ground, groundMotion);
             if (!(Physics.Area >= 0f && Physics.Area <= 1f))
                 throw new InvalidOperationException("non-finite RealChute fabric");
             // Counts consecutive steps that added rejected contacts; six in a row while airborne

@@ -161,14 +161,14 @@ namespace physicschute
         /// <summary>
         /// Interpolated physics points; the first 480 are 10 canopy rings of 48 points each.
         /// </summary>
-        readonly Vector3[] interp = new Vector3[648];
+        readonly Vector3[] interp = new Vector3[Cloth.Count];
         readonly Vector3[] uploaded = new Vector3[Front + Surface];
-        readonly UnityEngine.Mesh bandMesh;
+        readonly Mesh bandMesh;
         readonly GameObject obj, lid;
         readonly GameObject strapA, strapB;
         readonly Vector3 lidCenter;
-        readonly UnityEngine.Transform part;
-        readonly UnityEngine.Transform sourceCover;
+        readonly Transform part;
+        readonly Transform sourceCover;
         /// <summary>
         /// wasPacket starts false, which matches the flight materials assigned in the constructor.
         /// </summary>
@@ -334,7 +334,7 @@ namespace physicschute
             }
             V[] prev = c.Prev, cur = c.P;
             // LerpUnclamped lets alpha above 1 extrapolate past the current step.
-            for (int i = 0; i < 648; i++)
+            for (int i = 0; i < Cloth.Count; i++)
                 interp[i] = Vector3.LerpUnclamped(Convert3.U(prev[i]), Convert3.U(cur[i]), alpha);
             // One 48-point ring becomes a 96-node periodic ring. Odd
             // columns interpolate circularly.

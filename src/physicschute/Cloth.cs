@@ -275,7 +275,7 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose {
         int rope=(i-N)/Interior,part=(i-N)%Interior;if(part>1||Lines<.936f||gravity.Sq<1e-8f)return default;
         V down=gravity.Unit(up*-1),drop=old[i]-mounts[rope];float taut=Smooth(-V.Dot(drop,down)/Math.Max(.02f,lineStep*.68f));if(taut<=0)return default;
         // span reaches 1 once the skirt is at 77% or less of the full cord length from its mount.
-        float targetDistance=1;V across=old[Skirt(rope)]-mounts[rope];float span=Smooth((targetDistance-across.Len/(lineStep*(Interior+1)))/.23f);if(span<=0)return default;
+        V across=old[Skirt(rope)]-mounts[rope];float span=Smooth((1-across.Len/(lineStep*(Interior+1)))/.23f);if(span<=0)return default;
         V sway=coilDirection[rope],filament=sway-down*V.Dot(sway,down);
         return filament.Unit(V.Cross(down,MountSide).Unit(zAxis))*(gravity.Len*1.8f*span*taut*(part==0?1:.68f));
     }
@@ -299,17 +299,17 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose {
         // Rows and columns are walked forward on even passes and backward on odd passes.
         for(int visited=dir==1?0:R-1,limit=dir==1?R:-1;visited!=limit;visited+=dir){
             int row=rowStart[visited];
-            float c=hoop[visited],rr=radialLen[visited],dd=diag[visited],bb=bend[visited],hoop2=c*c,rad2=rr*rr,diag2=dd*dd,bend2=bb*bb;
+            float hoopRest=hoop[visited],radialRest=radialLen[visited],diagonalRest=diag[visited],bendRest=bend[visited],hoop2=hoopRest*hoopRest,rad2=radialRest*radialRest,diag2=diagonalRest*diagonalRest,bend2=bendRest*bendRest;
             float diagonalCompression=safety*.55f,bendingStiffness=.14f*(1-untwist);
             int s=dir==1?row:row+S-1,end=dir==1?row+S:row-1;
             bool bending;
             // The apex ring has no ring above it, so it gets only hoop links.
-            if(visited==0)for(int i=s;i!=end;i+=dir)ConstrainRowEdge(i,neighbourNext[i],c,hoop2,.73f,safety);
+            if(visited==0)for(int i=s;i!=end;i+=dir)ConstrainRowEdge(i,neighbourNext[i],hoopRest,hoop2,.73f,safety);
             else {bending=visited>=2&&untwist<.999f;for(int i=s;i!=end;i+=dir){int nextNode=neighbourNext[i];
-                ConstrainRowEdge(i,nextNode,c,hoop2,.73f,safety);ConstrainRowEdge(i,i-S,rr,rad2,.84f,safety);
-                ConstrainRowEdge(i,nextNode-S,dd,diag2,.3f,diagonalCompression);ConstrainRowEdge(nextNode,i-S,dd,diag2,.3f,diagonalCompression);
+                ConstrainRowEdge(i,nextNode,hoopRest,hoop2,.73f,safety);ConstrainRowEdge(i,i-S,radialRest,rad2,.84f,safety);
+                ConstrainRowEdge(i,nextNode-S,diagonalRest,diag2,.3f,diagonalCompression);ConstrainRowEdge(nextNode,i-S,diagonalRest,diag2,.3f,diagonalCompression);
                 // Bending links span two rings and fade out as relaxed approaches 1.
-                if(bending)ConstrainRowEdge(i,i-2*S,bb,bend2,bendingStiffness,safety);}
+                if(bending)ConstrainRowEdge(i,i-2*S,bendRest,bend2,bendingStiffness,safety);}
             }
         }
         SolveCable(pass);
@@ -405,24 +405,24 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose {
                 // The normal comes from neighbour differences in old. At the apex and skirt rings
                 // the node stands in for the missing ring.
                 ref V nextNode=ref old[neighbourNext[i]],previousNode=ref old[neighbourPrev[i]],beyondRow=ref old[i<S*(R-1)?i+S:i],behindRow=ref old[i>=S?i-S:i];
-                float alongDown=nextNode.x-previousNode.x,alongUp=nextNode.y-previousNode.y,alongRight=nextNode.z-previousNode.z;
-                float acrossDown=beyondRow.x-behindRow.x,acrossUp=beyondRow.y-behindRow.y,acrossRight=beyondRow.z-behindRow.z;
-                float sailNormalDown=acrossUp*alongRight-acrossRight*alongUp,
-                      sailNormalUp=acrossRight*alongDown-acrossDown*alongRight,
-                      sailNormalRight=acrossDown*alongUp-acrossUp*alongDown;
-                float normalLength=Sqrt(sailNormalDown*sailNormalDown+sailNormalUp*sailNormalUp+sailNormalRight*sailNormalRight);
-                if(normalLength>1e-6f){float scale=1/normalLength;sailNormalDown*=scale;sailNormalUp*=scale;sailNormalRight*=scale;}
-                else {sailNormalDown=Axis.x;sailNormalUp=Axis.y;sailNormalRight=Axis.z;}
+                float alongX=nextNode.x-previousNode.x,alongY=nextNode.y-previousNode.y,alongZ=nextNode.z-previousNode.z;
+                float acrossX=beyondRow.x-behindRow.x,acrossY=beyondRow.y-behindRow.y,acrossZ=beyondRow.z-behindRow.z;
+                float sailNormalX=acrossY*alongZ-acrossZ*alongY,
+                      sailNormalY=acrossZ*alongX-acrossX*alongZ,
+                      sailNormalZ=acrossX*alongY-acrossY*alongX;
+                float normalLength=Sqrt(sailNormalX*sailNormalX+sailNormalY*sailNormalY+sailNormalZ*sailNormalZ);
+                if(normalLength>1e-6f){float scale=1/normalLength;sailNormalX*=scale;sailNormalY*=scale;sailNormalZ*=scale;}
+                else {sailNormalX=Axis.x;sailNormalY=Axis.y;sailNormalZ=Axis.z;}
                 ref V sectorFlow=ref localFlowBySector[i%S];ref V nodeVelocity=ref velocity[i];
-                float relativeDown=sectorFlow.x-nodeVelocity.x,relativeUp=sectorFlow.y-nodeVelocity.y,relativeRight=sectorFlow.z-nodeVelocity.z;
-                float relativeNormal=sailNormalDown*relativeDown+sailNormalUp*relativeUp+sailNormalRight*relativeRight;
+                float relativeX=sectorFlow.x-nodeVelocity.x,relativeY=sectorFlow.y-nodeVelocity.y,relativeZ=sectorFlow.z-nodeVelocity.z;
+                float relativeNormal=sailNormalX*relativeX+sailNormalY*relativeY+sailNormalZ*relativeZ;
                 // Normal drag saturates toward ±38, e.g. drag 130 gives 38*130/260=19.
                 float drag=.5f*density*relativeNormal*Math.Abs(relativeNormal)*(1-.9f*relaxed),panelForce=38*drag/(130+Math.Abs(drag));
-                float relativeSpeedSquared=relativeDown*relativeDown+relativeUp*relativeUp+relativeRight*relativeRight;
+                float relativeSpeedSquared=relativeX*relativeX+relativeY*relativeY+relativeZ*relativeZ;
                 // Only the tangential cloth term is capped to a speed of 12; drag was computed
                 // before the cap.
-                if(relativeSpeedSquared>144){float brake=12/Sqrt(relativeSpeedSquared);relativeDown*=brake;relativeUp*=brake;relativeRight*=brake;}
-                float cloth=.46f*pressure;integrationTrend.x+=sailNormalDown*panelForce+relativeDown*cloth;integrationTrend.y+=sailNormalUp*panelForce+relativeUp*cloth;integrationTrend.z+=sailNormalRight*panelForce+relativeRight*cloth;
+                if(relativeSpeedSquared>144){float brake=12/Sqrt(relativeSpeedSquared);relativeX*=brake;relativeY*=brake;relativeZ*=brake;}
+                float cloth=.46f*pressure;integrationTrend.x+=sailNormalX*panelForce+relativeX*cloth;integrationTrend.y+=sailNormalY*panelForce+relativeY*cloth;integrationTrend.z+=sailNormalZ*panelForce+relativeZ*cloth;
             }
             float rate=i<N?pulling:follow;
             ref V currentPosition=ref P[i];ref V currentVelocity=ref velocity[i];
@@ -462,10 +462,10 @@ namespace physicschute{ internal sealed class Cloth:IChutePhysics,ILandedPose {
                 try{
                     // With cable contact, Resolve handles canopy nodes only and the cords go
                     // through ResolveSpan.
-                    int start=0,finish=cable==null?Count:N;
-                    for(int i=start;i<finish;i+=1)contact.Resolve(i,GroundPlane.SweepStart(old[i],substepTravel),ref P[i],ref velocity[i]);
+                    int finish=cable==null?Count:N;
+                    for(int i=0;i<finish;i+=1)contact.Resolve(i,GroundPlane.SweepStart(old[i],substepTravel),ref P[i],ref velocity[i]);
                     // Spans are numbered rope*8+j, eight per cord.
-                    if(cable!=null&&Lines>.015f)for(int i=0;i<physicschute.Cloth.Cords;i++)for(int j=0;j<=physicschute.Cloth.Interior;j++){int after=Link(i,j),span=i*(physicschute.Cloth.Interior+1)+j;V oldAfter=GroundPlane.SweepStart(old[after],substepTravel);
+                    if(cable!=null&&Lines>.015f)for(int i=0;i<Cords;i++)for(int j=0;j<=Interior;j++){int after=Link(i,j),span=i*(Interior+1)+j;V oldAfter=GroundPlane.SweepStart(old[after],substepTravel);
                         // The mount is passed as a local copy, so changes to it are not kept.
                         if(j==0){V mount=mounts[i];V noMotion=default;cable.ResolveSpan(span,-1,after,GroundPlane.SweepStart(mount,substepTravel),oldAfter,ref mount,ref P[after],ref noMotion,ref velocity[after]);}
                         else{int before=Link(i,j-1);cable.ResolveSpan(span,before,after,GroundPlane.SweepStart(old[before],substepTravel),oldAfter,ref P[before],ref P[after],ref velocity[before],ref velocity[after]);}}

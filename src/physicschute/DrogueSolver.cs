@@ -123,11 +123,11 @@ namespace physicschute
             float z = (float)Math.Sqrt(Math.Max(0f, depth * depth - mouth * mouth)) * 0.986f;
             float pulse = clock * (9.5f + 3f * excitation) + phase;
             for (int s = 0; s < S; s++) radial[s] = frame * cs[s] + e * sn[s];
-            for (int ring_ = 0; ring_ < R; ring_++)
+            for (int row = 0; row < R; row++)
             {
                 // t runs from 0 at the inner ring to 1 at the skirt ring, and r runs from 0.11 to
                 // 1.
-                float t = ring_ / (float)(R - 1), r = 0.11f + 0.89f * t;
+                float t = row / (float)(R - 1), r = 0.11f + 0.89f * t;
                 // The bulge follows a quarter ellipse: largest at the inner ring and zero at the
                 // last ring.
                 float front = (0.22f + 0.46f * Fill) * (float)Math.Sqrt(1f - t * t);
@@ -137,11 +137,11 @@ namespace physicschute
                     // Rest lengths are captured only on resize. azimuth is the neighbour spacing
                     // around a ring and scales with ring radius; ai and ao are the nominal values
                     // used by AreaLink.
-                    ring[ring_] = ringRadius; axial[ring_] = pathDepth; azimuth[ring_] = ringRadius * 0.13080625f; if (ring_ > 0)
+                    ring[row] = ringRadius; axial[row] = pathDepth; azimuth[row] = ringRadius * 0.13080625f; if (row > 0)
                     {
-                        float dr = ringRadius - ring[ring_ - 1], da = pathDepth - axial[ring_ - 1], d = dr * dr + da * da;
-                        along[ring_] = (float)Math.Sqrt(d); shear[ring_] = (float)Math.Sqrt(d + azimuth[ring_] * azimuth[ring_ - 1]);
-                        float l = (float)Math.Sqrt(da * da + dr * dr * 0.9957224f); ai[ring_] = azimuth[ring_ - 1] * l; ao[ring_] = azimuth[ring_] * l;
+                        float dr = ringRadius - ring[row - 1], da = pathDepth - axial[row - 1], d = dr * dr + da * da;
+                        along[row] = (float)Math.Sqrt(d); shear[row] = (float)Math.Sqrt(d + azimuth[row] * azimuth[row - 1]);
+                        float l = (float)Math.Sqrt(da * da + dr * dr * 0.9957224f); ai[row] = azimuth[row - 1] * l; ao[row] = azimuth[row] * l;
                     }
                 }
                 // With zero excitation there is no sway; otherwise each ring sways with a phase
@@ -152,7 +152,7 @@ namespace physicschute
                 for (int s = 0; s < S; s++)
                 {
                     // The sector edge term is scaled by r², so inner rings barely lobe.
-                    float side = sectors.Edge[s] * (r * r); ref V y = ref target[ring_ * S + s]; ref V rr = ref radial[s];
+                    float side = sectors.Edge[s] * (r * r); ref V y = ref target[row * S + s]; ref V rr = ref radial[s];
                     float lobed = ringRadius * (1f - 0.09f * Sat(shade[s]) * excitation + side);
                     float sideWidth = 0.48f * ringRadius * side;
                     y.x = position.x + rr.x * lobed - tubeAxis.x * sideWidth; y.y = position.y + rr.y * lobed - tubeAxis.y * sideWidth; y.z = position.z + rr.z * lobed - tubeAxis.z * sideWidth;

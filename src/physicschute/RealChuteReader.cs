@@ -128,9 +128,9 @@ namespace physicschute {
                 // Requires a public IList field whose single generic argument is the parachute
                 // type.
                 list = Field(module.GetType(), "parachutes", typeof(IList), Public);
-                Type[] interfaces = list.FieldType.GetGenericArguments();
-                if (interfaces.Length != 1 || interfaces[0].FullName != "RealChute.Parachute") throw new InvalidOperationException("unsupported RealChute collection");
-                Type p = interfaces[0];
+                Type[] arguments = list.FieldType.GetGenericArguments();
+                if (arguments.Length != 1 || arguments[0].FullName != "RealChute.Parachute") throw new InvalidOperationException("unsupported RealChute collection");
+                Type p = arguments[0];
                 // Enum codes are resolved by name here once, so ReadPhase compares plain integers.
                 state = p.GetProperty("DeploymentState", Public);
                 if (state == null || !state.CanRead || !state.PropertyType.IsEnum)

@@ -12,7 +12,7 @@ private const int Header = 21;
 /// <summary>
 /// The 21 header bytes plus six 16-bit components per point come to 7797 bytes.
 /// </summary>
-private const int Bytes = Header + 648 * 12;
+private const int Bytes = Header + Cloth.Count * 12;
 private const int Scale = 32760;
 /// <summary>
 /// Requires unit axes, x perpendicular to y, and z within tolerance of x×y, so a mirrored frame
@@ -62,11 +62,11 @@ Put32(b,12,(uint)Math.Round(c.Radius*1000));
 b[16]=c is DrogueSolver?(byte)1:(byte)0;
 int at=17;
 Put16(b,ref at,c.Relaxed*Scale);
-Put16(b,ref at,648);
+Put16(b,ref at,Cloth.Count);
 // For example, radius 5 gives extent 32 and speed 72, and a 16-unit offset along x packs to 16380.
 float extent=6*c.Radius+2;
 float speed=Math.Max(72,13*c.Radius);
-for(int i=0;i<648;++i) {
+for(int i=0;i<Cloth.Count;++i) {
 // The strict bound keeps each component under Scale, inside the signed 16-bit range, and NaN also
 // fails here.
 if(!(p[i].Sq<extent*extent)||!(v[i].Sq<speed*speed)) return null;
@@ -84,10 +84,10 @@ try{ b=Convert.FromBase64String(data); }catch(FormatException){ return false; }
 if(b.Length!=Bytes||Get32(b,4)!=0x38335741U||Get32(b,8)!=id||Get32(b,12)!=(uint)Math.Round(c.Radius*1000)||b[16]!=(c is DrogueSolver?1:0)||Get32(b,0)!=Checksum(b)) return false;
 int at=17;
 float s=Get16(b,ref at)/(float)Scale;
-if(s<=0||s>1||Get16(b,ref at)!=648) return false;
+if(s<=0||s>1||Get16(b,ref at)!=Cloth.Count) return false;
 float extent=6*c.Radius+2, speed=Math.Max(72,13*c.Radius);
-V[] p=new V[648], v=new V[648];
-for(int i=0;i<648;++i) {
+V[] p=new V[Cloth.Count], v=new V[Cloth.Count];
+for(int i=0;i<Cloth.Count;++i) {
 p[i]=Expand(b,ref at,extent/Scale,x,y,z);
 v[i]=Expand(b,ref at,speed/Scale,x,y,z);
 if(!(p[i].Sq<extent*extent)||!(v[i].Sq<speed*speed)) return false;

@@ -17,16 +17,16 @@ namespace physicschute {
         internal static V Lateral(V wind, V relativeFlow, V worldUp) {
             V up = worldUp.Unit(new V(0, 1, 0));
             V horizontal = wind - up * V.Dot(wind, up);
-            // Despite the name this is the squared horizontal speed; dividing the dot product by
-            // it gives the flow's projection as a fraction of the wind.
-            float ownSpeed = horizontal.Sq;
+            // Dividing the dot product by the squared horizontal speed gives the flow's projection
+            // as a fraction of the wind.
+            float speedSquared = horizontal.Sq;
             // Rejects horizontal wind under 0.01 in magnitude and huge or NaN vectors.
-            if (!(ownSpeed > 0.0001f) || !(ownSpeed < 1e8f) || !(relativeFlow.Sq < 1e12f)) {
+            if (!(speedSquared > 0.0001f) || !(speedSquared < 1e8f) || !(relativeFlow.Sq < 1e12f)) {
                 return new V();
             }
             // Example: wind (4,0,0) and flow (2,0,0) give 8/16 = 0.5 and return (2,0,0). Flow
             // (10,0,0) caps at 1, and opposing flow returns zero.
-            float alignment = V.Dot(relativeFlow, horizontal) / ownSpeed;
+            float alignment = V.Dot(relativeFlow, horizontal) / speedSquared;
             if (!(alignment > 0f)) {
                 return new V();
             }
@@ -84,7 +84,7 @@ namespace physicschute {
                     + " ASL=" + F(alt) + " radar=" + F(radar) + " terrainASL=" + F(ground)
                     + " down=" + F(down) + " surfaceSpeed=" + F(vel.magnitude)
                     + " density=" + F(v.atmDensity) + " deploySetting=" + F(stock.deployAltitude)
-                    + " lines=" + F(cloth == null ? float.NaN : (double)cloth.Lines)
+                    + " lines=" + F(cloth == null ? float.NaN : cloth.Lines)
                     + " fill=" + F(cloth == null ? float.NaN : cloth.Fill)
                     + " area=" + F(cloth == null ? float.NaN : cloth.Area)
                     + " relaxed=" + F(cloth == null ? float.NaN : cloth.Relaxed)

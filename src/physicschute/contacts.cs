@@ -123,8 +123,8 @@ public void Prepare(IChutePhysics c, Vector3 anchor, Rigidbody rb, float dt, boo
 float clearance=Mathf.Clamp(c.Radius*.025f,.12f,.24f);anchorClearanceSq=clearance*clearance;
 // total covers all 648 points; fluid covers only the first 480, which are the cloth points.
 Bounds total=new Bounds(anchor,Vector3.zero),fluid=new Bounds(anchor+Convert3.U(c.P[0]),Vector3.zero);var p=c.P;
-for(int i=0;i<648;i++){
-var w=anchor+Convert3.U(p[i]);total.Encapsulate(w);if(i<480)fluid.Encapsulate(w);}
+for(int i=0;i<Cloth.Count;i++){
+var w=anchor+Convert3.U(p[i]);total.Encapsulate(w);if(i<Cloth.N)fluid.Encapsulate(w);}
 // Each box also covers its copy shifted back by travel, so the start of every sweep lies inside.
 // Then it is padded. With dt 0.02 and Radius 4, the travel term is min(8, 0.96) × 2 = 1.92, plus
 // five skins.
@@ -170,7 +170,7 @@ Vector3 ContactTravel(bool shared,Vector3 travel){return shared?travel:Vector3.z
 /// Then gap is 3, the tangent part is clamped to 0.78, imp is (-0.78,3,0) and v becomes (1.22,0,0).
 /// </summary>
 public void Resolve(int index,V previous,ref V p,ref V speed){if(count==0)return;Vector3 w=origin+Convert3.U(p),old=origin+Convert3.U(previous),v=Convert3.U(speed);bool changed=false;
-bool socket=index>=480;Vector3 lineTravel=old+stepTravel;V fat=Convert3.V3(lineTravel),thin=Convert3.V3(old),mw=Convert3.V3(w);
+bool socket=index>=Cloth.N;Vector3 lineTravel=old+stepTravel;V fat=Convert3.V3(lineTravel),thin=Convert3.V3(old),mw=Convert3.V3(w);
 // Shared colliders moved with the owner during the step, so the start point is shifted by
 // stepTravel before the box and sweep tests.
 for(int i=0;i<count;i++){ref Candidate c=ref candidates[i];if(!c.Volume.BoxOverlap(mw,c.Shared?fat:thin)) continue;if(socket&&InSocket(ref c,w))continue;Vector3 From=c.Shared?lineTravel:old,n,q;
@@ -326,8 +326,8 @@ Array.Copy(vertices,visualStart,clothCount);float hardSeparation=.08f+4*skin,loc
 for(int i=1;i<clothCount;i++){Vector3 v=vertices[i]+anchor;packetLo=Vector3.Min(packetLo,v);packetHi=Vector3.Max(packetHi,v);}
 // The Candidate is copied, so the refreshed bounds and pose go into visualHull without changing
 // the candidates array.
-visualHull.Clear();for(int axis=0;axis<panelHull.Count;axis++){Candidate c=candidates[panelHull[axis]];Spend(2);if(!Usable(c.Collider))continue;var b=c.Collider.bounds;b.Expand(2*skin+.0004f);c.Volume=new ContactVolume(Convert3.V3(b.min),Convert3.V3(b.max));c.Bounds=b;var t=c.Collider.transform;c.Position=t.position;c.Rotation=t.rotation;visualHull.Add(c);}
-for(int axis=0;axis<visualHull.Count;axis++){Candidate c=visualHull[axis];if(!c.Volume.Intersects(Convert3.V3(packetLo),Convert3.V3(packetHi)))continue;
+visualHull.Clear();for(int slot=0;slot<panelHull.Count;slot++){Candidate c=candidates[panelHull[slot]];Spend(2);if(!Usable(c.Collider))continue;var b=c.Collider.bounds;b.Expand(2*skin+.0004f);c.Volume=new ContactVolume(Convert3.V3(b.min),Convert3.V3(b.max));c.Bounds=b;var t=c.Collider.transform;c.Position=t.position;c.Rotation=t.rotation;visualHull.Add(c);}
+for(int slot=0;slot<visualHull.Count;slot++){Candidate c=visualHull[slot];if(!c.Volume.Intersects(Convert3.V3(packetLo),Convert3.V3(packetHi)))continue;
 for(int i=0;i<clothCount;i++){Vector3 w=anchor+vertices[i];
         if(TryPenetration(ref c,w,skin,out Vector3 normal,out Vector3 q)){Vector3 candidate=q-anchor;if((candidate-visualStart[i]).sqrMagnitude<=locality){vertices[i]=candidate;packetLo=Vector3.Min(packetLo,q);packetHi=Vector3.Max(packetHi,q);}}}}}
 /// <summary>
@@ -349,7 +349,7 @@ MissSlab(x.y,y.y,z.y,ox.y,oy.y,oz.y,fixedOffset.y,mn.y,mx.y)||MissSlab(x.z,y.z,z
 Vector3 oldLo=Vector3.Min(Vector3.Min(ox,oy),oz),oldHi=Vector3.Max(Vector3.Max(ox,oy),oz),
 newLo=Vector3.Min(Vector3.Min(x,y),z),newHi=Vector3.Max(Vector3.Max(x,y),z);
 SweepBounds disp=new SweepBounds(),stat=new SweepBounds();
-for(int axis=0;axis<panelHull.Count;axis++){ref Candidate solid=ref candidates[panelHull[axis]];
+for(int slot=0;slot<panelHull.Count;slot++){ref Candidate solid=ref candidates[panelHull[slot]];
         Vector3 travelOffset=ContactTravel(solid.Shared,travel);
         if(solid.Shared){if(!disp.Valid)disp.ForPanel(oldLo,oldHi,travelOffset,newLo,newHi);
         if(!solid.Volume.Intersects(disp.Low,disp.High))continue;}else{

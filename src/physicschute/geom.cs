@@ -138,13 +138,13 @@ namespace physicschute {
     }
 
     internal sealed class ContactEnvelope {
-        readonly V[] before = new V[648], speed = new V[648];
+        readonly V[] before = new V[Cloth.Count], speed = new V[Cloth.Count];
         /// <summary>
         /// Must run before Accept, which compares against these copies and restores them. Both
         /// arrays need at least 648 entries.
         /// </summary>
         internal void Snapshot(V[] positions, V[] velocities) {
-            Array.Copy(positions, before, 648); Array.Copy(velocities, speed, 648);
+            Array.Copy(positions, before, Cloth.Count); Array.Copy(velocities, speed, Cloth.Count);
         }
         // Throws on non-finite results; rolls impossible ones back to the snapshot.
         internal bool Accept(V[] p, V[] v, float radius, float segment, bool grounded) {
@@ -156,7 +156,7 @@ namespace physicschute {
             float worst = segment * 8f * 1.08f
                 + radius * 2.15f + 0.25f;
             float worst2 = worst * worst;
-            for (int i = 0; i < 648; i++) {
+            for (int i = 0; i < Cloth.Count; i++) {
                 float pd = p[i].Sq, vd = v[i].Sq;
                 // Non-finite values throw before any rollback, leaving p and v as they are.
                 if (!(pd >= 0) || !(pd < float.PositiveInfinity) || !(vd >= 0) || !(vd < float.PositiveInfinity))
@@ -184,7 +184,7 @@ namespace physicschute {
                 if (!ok) break;
             }
             // Rejected steps restore both positions and velocities from the snapshot.
-            if (!ok) { Array.Copy(before, p, 648); Array.Copy(speed, v, 648); }
+            if (!ok) { Array.Copy(before, p, Cloth.Count); Array.Copy(speed, v, Cloth.Count); }
             return ok;
         }
     }
