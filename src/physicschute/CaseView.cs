@@ -50,9 +50,9 @@ return material;
 public CaseView(Part part,ModuleParachute stock) {
 try {
 Material mat=Shared();
-Transform rocket=part.transform;
+Transform partTransform=part.transform;
 Transform canopy=part.FindModelTransform(stock.canopyName),stockCap=part.FindModelTransform(stock.capName);
-if (!canopy||canopy==rocket||stockCap==rocket) throw new InvalidOperationException("Original case or canopy transform missing");
+if (!canopy||canopy==partTransform||stockCap==partTransform) throw new InvalidOperationException("Original case or canopy transform missing");
 string id=(part.partInfo==null?part.name:part.partInfo.name)??"";
 bool radial;
 switch(id) {
